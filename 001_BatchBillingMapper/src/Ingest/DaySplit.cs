@@ -1,0 +1,12 @@
+namespace BatchBilling.Mapper.Ingest;
+
+public sealed record MultiDayRow(int RowNumber, DateOnly Start, DateOnly End, decimal Charge, int Units)
+{
+    public int Days => End.DayNumber - Start.DayNumber + 1;
+
+    public decimal PerDayTotal => Charge * Days;
+
+    public decimal AcrossTheSpanTotal => Charge;
+}
+
+public sealed record DaySplitRefusal(int RowNumber, int Units, int Days, string Reason);

@@ -1,0 +1,14 @@
+namespace BatchBilling.App.Registration;
+
+/// <summary>What a check-in attempt resolved to.</summary>
+public enum CheckInOutcome
+{
+    /// <summary>The portal answered and the dates were taken.</summary>
+    Confirmed,
+
+    /// <summary>The quote is revoked in the portal (authoritatively).</summary>
+    Revoked,
+
+    /// <summary>The attempt failed for a local or transport reason.</summary>
+    Failed,
+}
