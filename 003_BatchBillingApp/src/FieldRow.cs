@@ -44,7 +44,7 @@ public sealed class FieldRow : INotifyPropertyChanged
     public string TypeText => DataType switch
     {
         ImportDataType.Decimal => "a number",
-        ImportDataType.Money => "an amount",
+        ImportDataType.Currency => "an amount",
         ImportDataType.Date => "a date",
         _ => "text"
     };

@@ -63,7 +63,7 @@ public partial class MainWindow : Window
         BatchStatus.Submitted => "submitted",
         BatchStatus.Accepted => "accepted by the payer",
         BatchStatus.Rejected => "rejected by the payer",
-        BatchStatus.NotSent => "never sent",
+        BatchStatus.NeverSent => "never sent",
         _ => status.ToString()
     };
 

@@ -171,7 +171,7 @@ public partial class RemitWindow : Window
         var (title, foreground, background) = outcome.Status switch
         {
             RunStatus.Pass => ("PASS", "#1B5E20", "#E8F5E9"),
-            RunStatus.ReviewRequired => ("REVIEW REQUIRED", "#7A4F01", "#FFF4E0"),
+            RunStatus.Review => ("REVIEW REQUIRED", "#7A4F01", "#FFF4E0"),
             _ => ("FAILED", "#8E1111", "#FDECEA"),
         };
 
@@ -182,7 +182,7 @@ public partial class RemitWindow : Window
         BannerText.Text = outcome.Status switch
         {
             RunStatus.Pass => "Every check passed. The spreadsheet is in the Remittances folder, and the Summary sheet says what was read.",
-            RunStatus.ReviewRequired => "The spreadsheet was written, and something in it needs your eye before you rely on it. The same list is on its Validation sheet.",
+            RunStatus.Review => "The spreadsheet was written, and something in it needs your eye before you rely on it. The same list is on its Validation sheet.",
             _ => "Nothing was written. Check that these are the files the payer sent, and that they are not open in another program.",
         };
 

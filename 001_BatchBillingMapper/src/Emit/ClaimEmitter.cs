@@ -394,7 +394,7 @@ public sealed class ClaimEmitter
 
         var index = claim.Diagnoses.Select((d, i) => (d.Code, i))
             .FirstOrDefault(x => string.Equals(x.Code, line.DiagnosisPointerCode, StringComparison.OrdinalIgnoreCase),
-                (string.Empty, -1));
+                (Code: string.Empty, i: -1));
         return index.i < 0
             ? "1"
             : (index.i + 1)

@@ -42,10 +42,10 @@ public sealed record BatchRecord
     public bool IsChanged => EditedLines > 0 || AddedLines > 0;
 
     /// <summary>
-    /// A new batch starts Pending, so it does not count as spent and does not raise the next free
-    /// control number until marked Kept or Done.
+    /// A new batch starts Produced, so it does not count as spent and does not raise the next free
+    /// control number until marked Submitted or Accepted.
     /// </summary>
-    public BatchStatus Status { get; init; } = BatchStatus.Pending;
+    public BatchStatus Status { get; init; } = BatchStatus.Produced;
     public DateTimeOffset? StatusChangedUtc { get; init; }
     public string Note { get; init; } = "";
 
@@ -66,7 +66,7 @@ public sealed record BatchRecord
     public DateTimeOffset? SyncedUtc { get; init; }
 
     /// <summary>
-    /// Whether the biller has marked this batch <i>Kept</i> or <i>Done</i>.
+    /// Whether the biller has marked this batch <i>Submitted</i> or <i>Accepted</i>.
     /// </summary>
-    public bool IsSpent => Status is BatchStatus.Kept or BatchStatus.Done;
+    public bool IsSpent => Status is BatchStatus.Submitted or BatchStatus.Accepted;
 }

@@ -208,6 +208,13 @@ public sealed class BatchAssembler
     {
         var first = claimRows[0];
 
+        // The earliest admission date across the claim's rows; without one it stays unset.
+        var admission = claimRows
+            .Where(r => r.AdmissionDate is not null)
+            .Select(r => r.AdmissionDate!.Value)
+            .DefaultIfEmpty()
+            .Min();
+
         var claim = new Claim
         {
             ClientId = first.ClientId,
@@ -215,31 +222,22 @@ public sealed class BatchAssembler
             ServiceAgreementNumber = first.ServiceAgreementNumber,
             ClaimSequence = Sequence(claimNumber),
             Subscriber = first,
+            // The lines dictionary is keyed by the same claim number string, so a claim finds its
+            // lines only when both were built from the same numbering.
+            Lines = lines.TryGetValue(claimNumber, out var l) ? l : new List<ServiceLine>(),
+            Diagnoses = Diagnoses(claimRows),
+            PlaceOfServiceCode = PlaceOfService(claimRows),
+            // DefaultIfEmpty supplies the default date when no row has one, and Min then returns it.
+            // That default is the signal that leaves AdmissionDate null.
+            AdmissionDate = admission == default ? null : admission,
+            PriorAuthorizationQualifier = "G1",
+            // The first non-blank agreement number in row order, or null when none is present.
+            PriorAuthorization = claimRows
+                .Select(r => r.ServiceAgreementNumber)
+                .FirstOrDefault(s => !string.IsNullOrWhiteSpace(s)),
+            RenderingProvider = first.RenderingProvider,
+            ServiceFacility = first.ServiceFacility,
         };
-
-        // The lines dictionary is keyed by the same claim number string, so a claim finds its
-        // lines only when both were built from the same numbering.
-        claim.Lines = lines.TryGetValue(claimNumber, out var l) ? l : new List<ServiceLine>();
-        claim.Diagnoses = Diagnoses(claimRows);
-        claim.PlaceOfServiceCode = PlaceOfService(claimRows);
-
-        // The earliest admission date across the claim's rows; without one it stays unset.
-        var admission = claimRows
-            .Where(r => r.AdmissionDate is not null)
-            .Select(r => r.AdmissionDate!.Value)
-            .DefaultIfEmpty()
-            .Min();
-        // DefaultIfEmpty supplies the default date when no row has one, and Min then returns it.
-        // That default is the signal that leaves AdmissionDate null.
-        claim.AdmissionDate = admission == default ? null : admission;
-
-        claim.PriorAuthorizationQualifier = "G1";
-        // The first non-blank agreement number in row order, or null when none is present.
-        claim.PriorAuthorization = claimRows
-            .Select(r => r.ServiceAgreementNumber)
-            .FirstOrDefault(s => !string.IsNullOrWhiteSpace(s));
-        claim.RenderingProvider = first.RenderingProvider;
-        claim.ServiceFacility = first.ServiceFacility;
 
         return claim;
     }

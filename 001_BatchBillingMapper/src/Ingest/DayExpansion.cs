@@ -92,10 +92,10 @@ public static class DayExpansion
         if (span is null) return new[] { row };
 
         var days = span.Days;
-        // AllDays bills the full charge on every day; otherwise the charge is divided so the days
+        // PerCalendarDay bills the full charge on every day; otherwise the charge is divided so the days
         // sum to the row's total.
-        decimal[] charges = how == DaySplit.AllDays ? Repeat(span.Charge, days) : Share(span.Charge, days);
-        int[] units = how == DaySplit.AllDays ? Repeat(span.Units, days) : Share(span.Units, days);
+        decimal[] charges = how == DaySplit.PerCalendarDay ? Repeat(span.Charge, days) : Share(span.Charge, days);
+        int[] units = how == DaySplit.PerCalendarDay ? Repeat(span.Units, days) : Share(span.Units, days);
 
         var rows = new List<ImportRow>(days);
         for (var day = 0; day < days; day++)

@@ -10,3 +10,12 @@ public sealed record MultiDayRow(int RowNumber, DateOnly Start, DateOnly End, de
 }
 
 public sealed record DaySplitRefusal(int RowNumber, int Units, int Days, string Reason);
+
+/// <summary>How a row spanning several days becomes one row a day.</summary>
+public enum DaySplit
+{
+    /// <summary>Every day carries the row's full charge and units.</summary>
+    PerCalendarDay,
+    /// <summary>The row's charge and units are shared out over its days.</summary>
+    DivideAcrossTheSpan,
+}

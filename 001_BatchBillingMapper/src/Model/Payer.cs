@@ -28,11 +28,11 @@ public sealed record Payer
         Name = "MN Department of Human Services",
         Id = "41-1674742",
         Address = new PostalAddress(
-            StreetAddressLine1: "12 South Robert Street",
-            StreetAddressLine2: null,
+            Line1: "12 South Robert Street",
+            Line2: null,
             City: "St. Paul",
             State: "MN",
-            ZipCode: "55102"),
+            Zip: "55102"),
 
         ReceiverName = "MN Department of Human Services",
         ReceiverId = "41-1674742",

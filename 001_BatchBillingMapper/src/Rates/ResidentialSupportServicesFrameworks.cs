@@ -1,4 +1,3 @@
-using BatchBilling.WebSite.Helpers;
 
 namespace BatchBilling.Mapper.Rates;
 

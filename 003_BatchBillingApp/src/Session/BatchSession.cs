@@ -121,7 +121,7 @@ public sealed partial class BatchSession
     .ToList();
 
   /// <summary>Strikes a line out, or puts it back. Everything after flows from this.</summary>
-  public void SetIncluded(string lineKey, bool included, StrikeReason reason = StrikeReason.Manual)
+  public void SetIncluded(string lineKey, bool included, StrikeReason reason = StrikeReason.NotServed)
   {
     // Putting a line back removes its reason as well. Striking it again later starts from the
     // reason supplied at that time.
@@ -141,7 +141,7 @@ public sealed partial class BatchSession
   /// An unstruck line reports Manual, so the caller must check inclusion before reading the reason.
   /// </summary>
   public StrikeReason ReasonFor(string lineKey) =>
-    _excluded.TryGetValue(lineKey, out var r) ? r : StrikeReason.Manual;
+    _excluded.TryGetValue(lineKey, out var r) ? r : StrikeReason.NotServed;
 
   public int ExcludedCount => _excluded.Count;
 

@@ -134,7 +134,7 @@ public static class RemittanceJob
         if (eobs.Count == 0 && pdfs.Count == 0)
         {
             return new RemittanceOutcome(
-                BatchBilling.Remit.Findings.RunStatus.Blocked,
+                BatchBilling.Remit.Findings.RunStatus.Failed,
                 new[] { "nothing could be read" },
                 System.Array.Empty<BatchBilling.Remit.Findings.Finding>(),
                 null);
@@ -207,7 +207,7 @@ public static class RemittanceJob
         {
             // Any status other than Clean, Blocked included, marks the file as Flagged rather than
             // Parsed.
-            item.State = status == BatchBilling.Remit.Findings.RunStatus.Clean ? RemittanceState.Parsed : RemittanceState.Flagged;
+            item.State = status == BatchBilling.Remit.Findings.RunStatus.Pass ? RemittanceState.Parsed : RemittanceState.Flagged;
             item.Workbook = workbook;
         }
     }

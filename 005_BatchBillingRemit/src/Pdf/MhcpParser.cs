@@ -242,7 +242,7 @@ public sealed partial class MhcpParser
             "PDF_UNPARSED_LINE",
             "report line not recognised (see Unparsed Lines sheet)",
             file: Source,
-            value: $"page {_page}");
+            location: $"page {_page}");
     }
 
     private MhcpPayment PaymentFor(Match header)

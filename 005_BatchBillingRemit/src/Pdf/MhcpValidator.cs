@@ -63,7 +63,7 @@ public static class MhcpValidator
             {
                 findings.Error("RECON_CLAIM", "service lines do not add up to the claim's TOTAL CHARGE / TOTAL PAYMENT",
                     source, check, label,
-                    details:
+                    detail:
                     $"lines charge {N(lineChargeTotal)} vs {N(claim.TotalCharge.Value)}; " +
                     $"lines payment {N(linePaymentTotal)} vs {N(claim.TotalPayment.Value)}");
             }
@@ -91,7 +91,7 @@ public static class MhcpValidator
                 {
                     findings.Error("RECON_LINE", "service line does not balance: charge - payment - adjustments != 0",
                         source, check, reference,
-                        details: $"charge {N(line.Charge.Value)}, payment {N(line.Payment.Value)}, " +
+                        detail: $"charge {N(line.Charge.Value)}, payment {N(line.Payment.Value)}, " +
                                  $"adjustments {N(adjustments)}, difference {N(balance)}");
                 }
             }
@@ -112,7 +112,7 @@ public static class MhcpValidator
             {
                 findings.Error("RECON_PAYMENT", "PAYMENT AMOUNT != sum of claim TOTAL PAYMENT values",
                     source, payment.CheckNumber,
-                    details:
+                    detail:
                     $"payment amount {N(payment.Amount.Value)}, claims {N(claimTotal)}, " +
                     $"difference {N(payment.Amount.Value - claimTotal)}");
             }
