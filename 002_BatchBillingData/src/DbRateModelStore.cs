@@ -1,5 +1,6 @@
 using System.Data.Common;
 using BatchBilling.Mapper.Envelope;
+using BatchBilling.Mapper.Model;
 using BatchBilling.Mapper.Rates;
 
 namespace BatchBilling.Data;

@@ -4,7 +4,6 @@ using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Avalonia.Media;
 using Avalonia.Threading;
-using BatchBilling.AppCore;
 using BatchBilling.Data.Security;
 using BatchBilling.Mapper;
 using BatchBilling.Remit;

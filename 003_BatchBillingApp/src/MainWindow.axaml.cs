@@ -15,7 +15,6 @@ using BatchBilling.Data;
 using BatchBilling.Data.Security;
 using BatchBilling.Licensing;
 using BatchBilling.Mapper.Envelope;
-using BatchBilling.Mapper.Import;
 using BatchBilling.Mapper.Model;
 
 namespace BatchBilling.App;

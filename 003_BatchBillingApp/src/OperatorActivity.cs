@@ -5,7 +5,6 @@ using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using BatchBilling.App.Support;
-using BatchBilling.Data.Session;
 
 namespace BatchBilling.App;
 

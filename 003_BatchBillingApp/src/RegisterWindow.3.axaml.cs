@@ -3,7 +3,6 @@ using Avalonia.Controls;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Layout;
-using BatchBilling.AppCore;
 using BatchBilling.Mapper.Envelope;
 using BatchBilling.Mapper.Validate;
 using System;

@@ -2,7 +2,6 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Avalonia.Platform.Storage;
-using BatchBilling.AppCore;
 using BatchBilling.Data;
 using BatchBilling.Licensing;
 using BatchBilling.Mapper.Envelope;

@@ -1,5 +1,4 @@
 using BatchBilling.Mapper.Envelope;
-using BatchBilling.Mapper.Generate;
 using BatchBilling.Mapper.Group;
 using BatchBilling.Mapper.Preview;
 using BatchBilling.Mapper.Validate;

@@ -1,5 +1,4 @@
 using BatchBilling.Licensing;
-using BatchBilling.Registration;
 
 namespace BatchBilling.App.Registration;
 
