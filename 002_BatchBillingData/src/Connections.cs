@@ -1,4 +1,5 @@
 using System.Data.Common;
+using System.Runtime.InteropServices;
 using BatchBilling.Data.Security;
 using Microsoft.Data.Sqlite;
 using Microsoft.Data.SqlClient;
@@ -23,10 +24,12 @@ public sealed class Connections
 
     static Connections()
     {
-        // The bundled e_sqlcipher library is a superset of plain SQLite: the same file opens
-        // whether or not a PRAGMA key has been applied, and whether or not it has been applied
-        // correctly. A plaintext database will not refuse a wrong key at open time, so any
-        // mistake about the key has to be verified with a read.
+        // SQLCipher is the system's libsqlcipher.so.0 (Debian's libsqlcipher0), loaded in place of
+        // the plain sqlite3 library the provider asks for; it reads plaintext files as well. Where
+        // it cannot be loaded the default library is used, and that one ignores PRAGMA key. SQLCipher
+        // does not check a key at open time, so any mistake about the key shows up at the first read.
+        NativeLibrary.SetDllImportResolver(typeof(SQLitePCL.SQLite3Provider_sqlite3).Assembly, (name, _, _) =>
+            name == "sqlite3" && NativeLibrary.TryLoad("libsqlcipher.so.0", out IntPtr cipher) ? cipher : IntPtr.Zero);
         SQLitePCL.Batteries_V2.Init();
     }
 

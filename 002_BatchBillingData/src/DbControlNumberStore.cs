@@ -25,6 +25,8 @@ public sealed class DbControlNumberStore : IControlNumberStore
         _connections = connections;
     }
 
+    public string Location => _connections.Settings.Describe();
+
     public ControlNumbers? Read(SubmissionIdentity identity)
     {
         using var connection = _connections.Open();

@@ -857,7 +857,7 @@ public partial class MainWindow : Window
                     Width = new DataGridLength(46),
                     MinWidth = 46,
                     SortMemberPath = "Included",
-                    CellTemplate = BillCellTemplate
+                    CellTemplate = IncludedCellTemplate
                 },
                 new DataGridTemplateColumn
                 {
