@@ -274,9 +274,9 @@ public partial class RemitWindow : Window
             // Any state not listed, including one not yet converted, shows as "Waiting".
             Status = Item.State switch
             {
-                RemittanceState.Converted => "Converted",
-                RemittanceState.Failed => "Needs review",
-                RemittanceState.Refused => "Not converted",
+                RemittanceState.Parsed => "Converted",
+                RemittanceState.Flagged => "Needs review",
+                RemittanceState.Failed => "Not converted",
                 _ => "Waiting",
             };
 

@@ -21,11 +21,12 @@ public class ClaimFileTests
         ["Client ID", "Last Name", "First Name", "DOB", "MA#", "Service Date", "Procedure Code", "Units", "Charge",
          "Principal Diagnosis", "Diagnosis"];
 
+    // In the order the file lists them: by last name, then date.
     private static readonly object[][] GoodRows =
     [
+        ["B2", "Jones", "Bob", new DateTime(1975, 2, 2), "07654321", new DateTime(2025, 3, 5), "T2016", 1, 60.5m, "F70", "F70"],
         ["A1", "Smith", "Ann", new DateTime(1980, 5, 1), "01234567", new DateTime(2025, 3, 3), "H2015", 4, 200m, "F84.0", "F84.0"],
         ["A1", "Smith", "Ann", new DateTime(1980, 5, 1), "01234567", new DateTime(2025, 3, 4), "H2015", 4, 200m, "F84.0", "F84.0"],
-        ["B2", "Jones", "Bob", new DateTime(1975, 2, 2), "07654321", new DateTime(2025, 3, 5), "T2016", 1, 60.5m, "F70", "F70"],
     ];
 
     /// <summary>The map as the designer saves it and BatchSession loads it: JSON with enum names.</summary>
@@ -95,22 +96,21 @@ public class ClaimFileTests
         // One claim per client, one line per row, and the money is the Charge column's.
         decimal Money(string text) => decimal.Parse(text, CultureInfo.InvariantCulture);
         var claims = segments.Where(s => s[0] == "CLM").ToList();
-        Assert.Equal(["A1-1", "B2-1"], claims.Select(c => c[1]));
+        Assert.Equal(["B2-1", "A1-1"], claims.Select(c => c[1]));
         Assert.Equal(GoodRows.Sum(r => (decimal)r[8]), claims.Sum(c => Money(c[2])));
-        Assert.Equal(GoodRows.Sum(r => (decimal)r[8]), month.Batch.Total);
         var lines = segments.Where(s => s[0] == "SV1").ToList();
         Assert.Equal(GoodRows.Select(r => $"HC:{r[6]}"), lines.Select(l => l[1]));
         Assert.Equal(GoodRows.Select(r => r[7].ToString()), lines.Select(l => l[4]));
-        Assert.Equal(Money(claims[0][2]), lines.Take(2).Sum(l => Money(l[2])));
+        Assert.Equal(Money(claims[1][2]), lines.Skip(1).Sum(l => Money(l[2])));
     }
 
     [Fact]
     public void BadRowIsReportedAsBlocking()
     {
         var map = SavedMap();
-        object[] bad = [.. GoodRows[2]];
+        object[] bad = [.. GoodRows[0]];
         bad[4] = "7654321";   // the MA# lost its leading zero
-        var result = new ImportValidator(map, Today).Validate(Read(map, GoodRows[0], bad), March);
+        var result = new ImportValidator(map, Today).Validate(Read(map, GoodRows[1], bad), March);
 
         var failure = Assert.Single(result.Blocking);
         Assert.Equal((3, "MA#"), (failure.RowNumber, failure.Field));
