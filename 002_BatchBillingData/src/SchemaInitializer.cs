@@ -81,8 +81,22 @@ public sealed class SchemaInitializer
         command.Parameters.Add(Connections.Parameter(command, "@c", column));
         // COUNT(*) comes back as a 64-bit value on SQLite and an int on SQL Server; Convert
         // accepts either.
-        return Convert.ToInt32(command.ExecuteScalar(),
-            CultureInfo.InvariantCulture) > 0;
+        try
+        {
+            return Convert.ToInt32(command.ExecuteScalar(),
+                CultureInfo.InvariantCulture) > 0;
+        }
+        catch (DbException) when (_connections.IsSqlite)
+        {
+            // SQLite before 3.16 (Debian's SQLCipher is built on 3.15) has no pragma_table_info()
+            // function; the PRAGMA itself lists the same columns. table is one of Ensure's literals.
+            command.Parameters.Clear();
+            command.CommandText = $"PRAGMA table_info({table});";
+            using var reader = command.ExecuteReader();
+            while (reader.Read())
+                if (string.Equals(reader.GetString(1), column, StringComparison.Ordinal)) return true;
+            return false;
+        }
     }
 
     /// True if the tables already exist, which is how a fresh database is told
