@@ -93,7 +93,7 @@ public partial class AboutWindow : Window
         {
             return;
         }
-        Screens.ShowTracked(new WhatsNewWindow(_whatsNew), this);
+        BatchBilling.App.Screens.ShowTracked(new WhatsNewWindow(_whatsNew), this);
     }
 
     private void OnClose(object? sender, RoutedEventArgs e) => Close();

@@ -137,7 +137,7 @@ public class App : Application
             return;
         }
 
-        var unlock = new UnlockWindow(gate, explain: false);
+        var unlock = new UnlockWindow(gate, reLock: false);
         unlock.Closed += (_, _) =>
         {
             if (unlock.Unlocked) AfterUnlock(desktop, store, gate);
@@ -166,7 +166,7 @@ public class App : Application
                 (outcome.Problem is null ? string.Empty : " - " + outcome.Problem));
 
             // A database that could not be changed is still a working database, so this only warns.
-            if (outcome.Result is MigrationResult.Failed or MigrationResult.Partial)
+            if (outcome.Result is MigrationResult.Failed or MigrationResult.Refused)
                 _ = Dialogs.WarnAsync(null,
                     "Your records could not be encrypted this time, and they have NOT been changed - " +
                     "Batch Billing will carry on working exactly as it did. " + outcome.Problem,

@@ -17,9 +17,9 @@ public static class DiskEncryptionProbe
     /// <summary>The protection state of the volume holding <paramref name="path"/>.</summary>
     public static DiskProtection For(string path)
     {
-        // The WMI provider exists only on Windows, so other platforms report None without trying.
+        // The WMI provider exists only on Windows, so other platforms report Unknown without trying.
         if (!OperatingSystem.IsWindows())
-            return DiskProtection.None;
+            return DiskProtection.Unknown;
 
         try
         {
@@ -27,7 +27,7 @@ public static class DiskEncryptionProbe
             // Paths with no drive letter, such as UNC shares or non-Windows roots, have no
             // BitLocker volume to query.
             if (string.IsNullOrWhiteSpace(root) || !root.Contains(':'))
-                return DiskProtection.None;
+                return DiskProtection.Unknown;
             // Keeps the letter and colon, e.g. "C:\" becomes "C:", the form DriveLetter is
             // compared with.
             var drive = root[..2];
@@ -42,22 +42,22 @@ public static class DiskEncryptionProbe
                 using (volume)
                 {
                     // Only the first matching volume is read; a status outside 0 and 1 is reported
-                    // as None, not guessed as on or off.
+                    // as Unknown, not guessed as on or off.
                     return Convert.ToInt32(volume["ProtectionStatus"]) switch
                     {
                         0 => DiskProtection.Off,
                         1 => DiskProtection.On,
-                        _ => DiskProtection.None
+                        _ => DiskProtection.Unknown
                     };
                 }
 
             // No BitLocker volume entry for the drive.
-            return DiskProtection.None;
+            return DiskProtection.Unknown;
         }
         catch (Exception)
         {
-            // WMI unavailable, no BitLocker provider or access denied: None rather than a guessed Off.
-            return DiskProtection.None;
+            // WMI unavailable, no BitLocker provider or access denied: Unknown rather than a guessed Off.
+            return DiskProtection.Unknown;
         }
     }
 }

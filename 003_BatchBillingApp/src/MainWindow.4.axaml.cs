@@ -82,7 +82,7 @@ public partial class MainWindow : Window
             await ApplyReasonAsync(SelectedRows(), reason);
     }
 
-    private async void CheckForUpdates(object? sender, RoutedEventArgs e)
+    private async void OnCheckForUpdates(object? sender, RoutedEventArgs e)
     {
         UpdateButton.IsEnabled = false;
         try
@@ -98,7 +98,7 @@ public partial class MainWindow : Window
             StatusText.Text = "Checking...";
             var checkIn = await new CheckInClient(null).CheckInAsync(_store, _history, CancellationToken.None);
             // The entitlement is reloaded only when the check-in reached the service.
-            if (checkIn.Outcome != CheckInOutcome.Unreachable)
+            if (checkIn.Outcome != CheckInOutcome.Failed)
                 ReloadEntitlement();
 
             var check = await new UpdateService(null).CheckAsync(CancellationToken.None);
@@ -114,8 +114,8 @@ public partial class MainWindow : Window
                 ? "The update service could not be reached: " + check.Error
                 : checkIn.Outcome switch
                 {
-                    CheckInOutcome.Disabled => checkIn.Message ?? "This installation has been switched off.",
-                    CheckInOutcome.Unreachable => "This is the latest version. The license could not be confirmed: " + checkIn.Message,
+                    CheckInOutcome.Revoked => checkIn.Message ?? "This installation has been switched off.",
+                    CheckInOutcome.Failed => "This is the latest version. The license could not be confirmed: " + checkIn.Message,
                     _ => "This is the latest version, and the license is current.",
                 };
         }

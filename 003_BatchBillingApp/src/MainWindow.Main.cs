@@ -65,5 +65,6 @@ public partial class MainWindow : Window
         ReloadEntitlement();
         ShowOperator();
         StartIdleLock();
+        WarnAboutDiskOnce();
     }
 }

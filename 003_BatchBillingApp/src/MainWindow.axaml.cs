@@ -399,7 +399,7 @@ public partial class MainWindow : Window
 
         // at is passed through, so a history reopened after an unlock returns to where it was.
         var window = new BatchHistoryWindow(_history, identity, at);
-        await Screens.ShowTracked(window, this, LockScreen.BatchHistory);
+        await BatchBilling.App.Screens.ShowTracked(window, this, LockScreen.BatchHistory);
 
         // Unresolving a batch frees its numbers.
         if (!window.Changed) return;
@@ -428,7 +428,7 @@ public partial class MainWindow : Window
         // With a floor of 120, the lowest accepted last-submitted number is 119, so the next file
         // is at least 120. With no floor in the history, 0 is allowed.
         var dialog = new ControlNumberWindow(identity, _numbers.Read(identity), lowestAllowed);
-        var saved = await Screens.ShowTracked<bool?>(dialog, this, LockScreen.ControlNumbers);
+        var saved = await BatchBilling.App.Screens.ShowTracked<bool?>(dialog, this, LockScreen.ControlNumbers);
         // A dialog that was cancelled or closed, or that gave no number, leaves the numbering
         // alone.
         if (!saved.GetValueOrDefault() || dialog.LastSubmitted is not { } number) return;
@@ -560,7 +560,7 @@ public partial class MainWindow : Window
             {
                 // The prompt is owned by the frontmost window, so it shows above the covers rather
                 // than behind them.
-                await Screens.ShowTracked(unlock, OperatorActivity.Frontmost() ?? this);
+                await BatchBilling.App.Screens.ShowTracked(unlock, OperatorActivity.Frontmost() ?? this);
             }
             catch (Exception error)
             {

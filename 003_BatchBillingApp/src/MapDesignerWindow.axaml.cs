@@ -139,7 +139,7 @@ public partial class MapDesignerWindow : Window
 
         // For "March billing.xlsx" the map is named "March billing layout".
         var name = Path.GetFileNameWithoutExtension(_workbookPath) + " layout";
-        var mapping = MapDesign.Build(name, inWorkbook: true, fields);
+        var mapping = MapDesign.Build(name, hasHeaderRow: true, fields);
 
         try
         {

@@ -7,6 +7,7 @@ using Avalonia.Input;
 using Avalonia.Threading;
 using BatchBilling.App.Session;
 using BatchBilling.Mapper.Envelope;
+using BatchBilling.Mapper.Model;
 using BatchBilling.Mapper.Rates;
 
 namespace BatchBilling.App;

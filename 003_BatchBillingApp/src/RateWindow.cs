@@ -6,6 +6,7 @@ using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using Avalonia.Threading;
 using BatchBilling.Mapper.Envelope;
+using BatchBilling.Mapper.Model;
 using BatchBilling.Mapper.Rates;
 using System;
 using System.Collections.Generic;
@@ -19,21 +20,6 @@ namespace BatchBilling.App;
 /// </summary>
 public partial class RateWindow : Window, ILockBookmarkable
 {
-    readonly string _providerId;
-    readonly RateModelStore _store;
-    readonly RateFramework _framework;
-    readonly DispatcherTimer _saveTimer = new() { Interval = SaveAfter };
-    readonly List<BreakdownRow> _breakdown = [];
-
-    IReadOnlyList<RateModel> _stored = [];
-    RateModel? _editing;
-    StaffingPattern _pattern = new();
-
-    readonly List<ModelRow> _models = [];
-
-    bool _loading;
-    bool _savePending;
-
     /// <summary>How long a keystroke counts as still being typed.</summary>
     static readonly TimeSpan SaveAfter = TimeSpan.FromMilliseconds(500);
 

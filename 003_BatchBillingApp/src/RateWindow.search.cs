@@ -1,4 +1,5 @@
 using BatchBilling.Mapper.Envelope;
+using BatchBilling.Mapper.Model;
 
 namespace BatchBilling.App;
 

@@ -131,9 +131,11 @@ public partial class RegisterWindow : Window, ILockBookmarkable
 
     // ---- Homes -------------------------------------------------------------
 
+    private void OnAddHome(object? sender, Avalonia.Interactivity.RoutedEventArgs e) => AddHomeAsync();
+
     public async void AddHomeAsync()
     {
-        if (await BadHome()) return;
+        if (await BadHome(homeId: string.Empty)) return;
         // The name is read before the form is cleared, so the status messages can still name the
         // home.
         string? name = HomeName.Text;
@@ -145,6 +147,8 @@ public partial class RegisterWindow : Window, ILockBookmarkable
     }
 
     // ---- Clients -----------------------------------------------------------
+
+    private void OnAddClient(object? sender, Avalonia.Interactivity.RoutedEventArgs e) => AddClientAsync();
 
     public async void AddClientAsync()
     {
@@ -170,6 +174,8 @@ public partial class RegisterWindow : Window, ILockBookmarkable
 
     // ---- Agreements --------------------------------------------------------
 
+    private void OnAddAgreement(object? sender, Avalonia.Interactivity.RoutedEventArgs e) => AddAgreementAsync();
+
     public async void AddAgreementAsync()
     {
         // Null means no client is chosen; the agreement is refused before any other check.
@@ -191,6 +197,8 @@ public partial class RegisterWindow : Window, ILockBookmarkable
     }
 
     // ---- Billing lines -----------------------------------------------------
+
+    private void OnAddLine(object? sender, Avalonia.Interactivity.RoutedEventArgs e) => AddLineAsync();
 
     /// <summary>Adds a billing line to the service agreement chosen in the list above;
     /// without one the line has nothing to save against.</summary>

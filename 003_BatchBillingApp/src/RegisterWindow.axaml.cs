@@ -144,10 +144,10 @@ public partial class RegisterWindow : Window, ILockBookmarkable
         // Clamped: the remembered tab is checked against the tabs there are today.
         Tabs.SelectedIndex = Math.Clamp(BookmarkText.Number(_at, TabKey, 0), 0, Math.Max(0, Tabs.ItemCount - 1));
 
-        RestoreSelection(HomesGrid, _homes, BookmarkText.Value(_at, HomeKey), r => r.Home.HomeId);
-        RestoreSelection(ClientsGrid, _clients, BookmarkText.Value(_at, ClientKey), r => r.Client.ClientId);
-        RestoreSelection(AgreementsGrid, _agreements, BookmarkText.Value(_at, AgreementKey), r => r.Agreement.AgreementId);
-        RestoreSelection(LinesGrid, _lines, BookmarkText.Value(_at, LineKey), r => r.Line.LineId);
+        Reselect(HomesGrid, _homes, BookmarkText.Value(_at, HomeKey), r => r.Home.HomeId);
+        Reselect(ClientsGrid, _clients, BookmarkText.Value(_at, ClientKey), r => r.Client.ClientId);
+        Reselect(AgreementsGrid, _agreements, BookmarkText.Value(_at, AgreementKey), r => r.Agreement.AgreementId);
+        Reselect(LinesGrid, _lines, BookmarkText.Value(_at, LineKey), r => r.Line.LineId);
     }
 
     /// <summary>

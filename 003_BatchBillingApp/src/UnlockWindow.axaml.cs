@@ -105,12 +105,12 @@ public partial class UnlockWindow : Window, ILockExempt
     {
         return outcome switch
         {
-            UnlockOutcome.NotOnThisComputer =>
+            UnlockOutcome.NotEnrolled =>
                 "This computer's records have not been set up yet. Close this and start Batch Billing again.",
-            UnlockOutcome.KeyUnreadable =>
+            UnlockOutcome.Unreadable =>
                 "The file that holds the key could not be read. If it has been deleted or replaced, the " +
                 "recovery code is the only way in.",
-            UnlockOutcome.NoPassphraseSet => OnRecovery
+            UnlockOutcome.NoSuchRoute => OnRecovery
                 ? "No recovery code was set up on this computer. Use the passphrase."
                 : "No passphrase was set up on this computer.",
             _ => OnRecovery
@@ -128,7 +128,7 @@ public partial class UnlockWindow : Window, ILockExempt
             // Already locked - closing here closes the whole application, so ask first.
             var confirm = await Dialogs.ShowAsync(this,
                 "Close Batch Billing? Anything you had typed and not saved will be lost.",
-                "Batch Billing", DialogButtons.YesNo, DialogIcon.Warning, DialogResult.No, cancelConfirms: true);
+                "Batch Billing", DialogButtons.YesNo, DialogIcon.Warning, DialogResult.No, evenWhenLocked: true);
             // Anything but Yes, including cancelling the dialog, leaves the window open and
             // WantsToClose false.
             if (confirm != DialogResult.Yes) return;

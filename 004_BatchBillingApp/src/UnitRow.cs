@@ -46,7 +46,7 @@ public sealed class UnitRow : INotifyPropertyChanged
         // Prefill the authorized units; failing that, the stated total of an
         // agreement without a term; otherwise blank so the total can be typed.
         _contractText    = (agreement?.AuthorizedUnits?.ToString(CultureInfo.InvariantCulture))
-            ?? ((agreement is not null && !agreement.HasTerm && agreement.ContractUnits > 0)
+            ?? ((agreement is not null && (agreement.Start is null || agreement.End is null) && agreement.ContractUnits > 0)
                 ? agreement.ContractUnits.ToString(CultureInfo.InvariantCulture) : string.Empty);
     }
 
@@ -169,6 +169,9 @@ public sealed class UnitRow : INotifyPropertyChanged
             ? units
             : 1;
 
+    /// <summary>True when nothing was typed, so the total shown is the one the term works out.</summary>
+    public bool ContractIsComputed => _contractText.Length == 0;
+
     /// <summary>The total as typed, or null when nothing readable was typed.</summary>
     public int? TypedUnits => TypedContract;
 
@@ -211,18 +214,18 @@ public sealed class UnitRow : INotifyPropertyChanged
     public ClientAgreement Agreement(string providerId = "")
     {
         // ContractUnits starts as the typed total, or 0 when blank, because the record needs a
-        // number. TypedUnits keeps null, so "nothing typed" stays apart from a typed 0.
+        // number. AuthorizedUnits keeps null, so "nothing typed" stays apart from a typed 0.
         var agreement = new ClientAgreement(
             ProviderId:     providerId,
             ClientId:       ClientId,
             AgreementNumber: _agreementNumber.Length > 0 ? _agreementNumber : null,
             ContractUnits:  TypedContract ?? 0,
-            SourceFile:     null,
-            CapturedAt:     DateTimeOffset.UtcNow,
+            Note:           null,
+            UpdatedUtc:     DateTimeOffset.UtcNow,
             Start:          Start,
             End:            End,
             UnitsPerDay:    UnitsPerDay,
-            TypedUnits:     TypedContract);
+            AuthorizedUnits: TypedContract);
 
         // When a computed total exists, prefer it — it is the contract value
         // used for remaining, over-contract and the envelope read-outs.
@@ -290,9 +293,7 @@ public sealed class UnitRow : INotifyPropertyChanged
         Changed(nameof(ContractText));
         Changed(nameof(StatusText));
         Changed(nameof(Pending));
-        // This string has no property in this class; a binding that names it just sees a change
-        // notice.
-        Changed("ContractIsComputed");
+        Changed(nameof(ContractIsComputed));
         Changed(nameof(ContractUnits));
         Changed(nameof(RemainingText));
         Changed(nameof(DaysLeftText));

@@ -9,6 +9,6 @@ public enum CheckInOutcome
     /// <summary>The quote is revoked in the portal (authoritatively).</summary>
     Revoked,
 
-    /// <summary>The attempt failed for a local or transport reason.</summary>
+    /// <summary>No usable confirmation: Core was not reached, refused to say, or sent what cannot be read.</summary>
     Failed,
 }

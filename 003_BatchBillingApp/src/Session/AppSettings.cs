@@ -33,11 +33,16 @@ public sealed class AppSettings
   public string? OutputDirectory { get; set; }
 
   /// <summary>
-  /// When the "disk is getting low" warning was last shown, so it can nag once a day rather
-  /// than once per file. UTC, because the warning must not repeat just because the clock
-  /// changed between sessions.
+  /// When the "disk is not encrypted" notice was shown. It is shown once; null means not yet.
   /// </summary>
   public DateTimeOffset? DiskWarningShownUtc { get; set; }
+
+  /// <summary>
+  /// The main window's last normal size, device-independent pixels; null until it has closed once.
+  /// </summary>
+  public double? WindowWidth { get; set; }
+
+  public double? WindowHeight { get; set; }
 
   /// <summary>
   /// How many days before an agreement runs out it is warned about.

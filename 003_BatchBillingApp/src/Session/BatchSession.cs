@@ -114,7 +114,8 @@ public sealed partial class BatchSession
         c.Lines.Select(l => new PreviewLine(
           Key(s.ClientId, l), s.ClientId, s.Details.LastName, s.Details.FirstName,
           c.ClaimId, l.ServiceDate, l.ProcedureCode, l.Units, l.Charge,
-          !_excluded.ContainsKey(Key(s.ClientId, l)), ReasonFor(Key(s.ClientId, l))))))
+          !_excluded.ContainsKey(Key(s.ClientId, l)), ReasonFor(Key(s.ClientId, l)),
+          AgreementNumber: l.PriorAuthorization, Origin: OriginOf(Key(s.ClientId, l))))))
       .OrderBy(l => l.LastName, StringComparer.OrdinalIgnoreCase)
       .ThenBy(l => l.FirstName, StringComparer.OrdinalIgnoreCase)
       .ThenBy(l => l.ServiceDate))

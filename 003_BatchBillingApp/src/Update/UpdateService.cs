@@ -48,7 +48,10 @@ public sealed record UpdateCheck(UpdateCheckOutcome Outcome, UpdateInfo? Update 
 /// </summary>
 public sealed class UpdateService
 {
-  private const string FeedUrl = "https://update.example/batchbilling/";
+  /// <summary>The feed folder; BATCHBILLING_UPDATE_FEED points it elsewhere, such as a feed on this machine.</summary>
+  private static string FeedUrl => Environment.GetEnvironmentVariable("BATCHBILLING_UPDATE_FEED") is { Length: > 0 } feed
+    ? feed.TrimEnd('/') + "/"
+    : "https://update.example/batchbilling/";
 
   /// <summary>The argument the relaunched program is started with after an update.</summary>
   public const string UpdatedArgument = "--updated";

@@ -31,7 +31,7 @@ public sealed class CheckInClient
         // user is asked to set up.
         if (stored is null)
         {
-            return new CheckInResult(CheckInOutcome.AskUser, null, "This computer is not set up.", Changed: false);
+            return new CheckInResult(CheckInOutcome.Failed, null, "This computer is not set up.", Changed: false);
         }
 
         var registration = stored.Registration;
@@ -41,7 +41,7 @@ public sealed class CheckInClient
             var (token, revoked, detail) = await TokenAsync(registration, stored.ClientSecret, ct);
 
             // Only an explicit refusal of the credentials clears the store; any other token
-            // failure falls through to AskUser below and keeps the secret.
+            // failure falls through to Failed below and keeps the secret.
             if (revoked)
             {
                 store.Revoke();
@@ -55,7 +55,7 @@ public sealed class CheckInClient
 
             if (token is null)
             {
-                return new CheckInResult(CheckInOutcome.AskUser, null, detail ?? "The license service could not issue a token.", Changed: false);
+                return new CheckInResult(CheckInOutcome.Failed, null, detail ?? "The license service could not issue a token.", Changed: false);
             }
 
             // TrimEnd stops a base URL with a trailing slash from producing a double slash in the
@@ -81,13 +81,13 @@ public sealed class CheckInClient
             // untouched.
             if (!response.IsSuccessStatusCode)
             {
-                return new CheckInResult(CheckInOutcome.AskUser, null, $"Core answered {(int)response.StatusCode}.", Changed: false);
+                return new CheckInResult(CheckInOutcome.Failed, null, $"Core answered {(int)response.StatusCode}.", Changed: false);
             }
 
             var payload = await response.Content.ReadFromJsonAsync<CheckInResponse>(ct);
             if (payload is null)
             {
-                return new CheckInResult(CheckInOutcome.AskUser, null, "Core sent a reply this version cannot read.", Changed: false);
+                return new CheckInResult(CheckInOutcome.Failed, null, "Core sent a reply this version cannot read.", Changed: false);
             }
 
             // An Active reply with no expiry is treated as revoked too, because without an expiry
@@ -106,7 +106,7 @@ public sealed class CheckInClient
             // store.
             if (!Active(payload.Status))
             {
-                return new CheckInResult(CheckInOutcome.AskUser, null, "Core sent a reply this version cannot read.", Changed: false);
+                return new CheckInResult(CheckInOutcome.Failed, null, "Core sent a reply this version cannot read.", Changed: false);
             }
 
             // Providers are refreshed before the registration update and before batch reporting,
@@ -129,9 +129,9 @@ public sealed class CheckInClient
         }
         catch (Exception ex)
         {
-            // Any exception, including cancellation and timeouts, becomes AskUser and never
+            // Any exception, including cancellation and timeouts, becomes Failed and never
             // revokes, so an outage keeps the installation usable.
-            return new CheckInResult(CheckInOutcome.AskUser, null, ex.Message, Changed: false);
+            return new CheckInResult(CheckInOutcome.Failed, null, ex.Message, Changed: false);
         }
     }
 

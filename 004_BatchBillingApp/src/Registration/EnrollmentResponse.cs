@@ -1,6 +1,7 @@
 using System.Net.Http;
 using System.Text.Json;
 using System.Text.Json.Serialization;
+using BatchBilling.Licensing;
 using BatchBilling.Mapper.Model;
 
 namespace BatchBilling.App.Registration;
