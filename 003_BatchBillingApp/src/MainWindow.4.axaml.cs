@@ -24,7 +24,7 @@ public partial class MainWindow : Window
     private static ProblemRow ProblemFromNote(RegisterNote note) =>
         new(note.ClientName, string.Empty, "#" + note.ClientId, note.Message, "Nothing billed");
 
-    private static bool IsError(ValidationFailure failure) => failure.Severity == Severity.Error;
+    private static bool IsError(ValidationFailure failure) => failure.Severity == Severity.Blocking;
 
     private static bool IsExcluded(PreviewRow row) => !row.Included;
 
@@ -46,7 +46,7 @@ public partial class MainWindow : Window
             : failure.Column?.ToString(CultureInfo.InvariantCulture) ?? string.Empty;
         // A skipped line reads "Not billed" whatever its severity.
         string outcome = skipped.Contains(failure) ? "Not billed"
-            : failure.Severity == Severity.Error ? "Must fix"
+            : failure.Severity == Severity.Blocking ? "Must fix"
             : "Warning";
         return new ProblemRow(row, column, failure.Field, failure.Message, outcome);
     }

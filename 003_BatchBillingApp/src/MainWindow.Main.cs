@@ -44,6 +44,7 @@ public partial class MainWindow : Window
         _numbers = _records.Numbers;
         _history = _records.History;
 
+        _rows.CollectionChanged += OnPreviewRowsChanged;
         _view = new DataGridCollectionView(_rows) { Filter = PreviewRowFilter };
         PreviewGrid.ItemsSource = _view;
 
@@ -62,6 +63,8 @@ public partial class MainWindow : Window
 
         OutputBox.Text = AppSettings.Load().OutputDirectory;
         UpdateOutputActions();
+        ApplyJourneyGate();
+        UpdateTotals();
         ReloadEntitlement();
         ShowOperator();
         StartIdleLock();

@@ -31,7 +31,10 @@ public partial class MainWindow : Window
     /// <summary>The grouping the view holds, so it is rebuilt only when the choice changes.</summary>
     private SubtotalBy _groupedBy = SubtotalBy.None;
 
-    /// <summary>Set while rows are changed in bulk, so each change does not reach the session alone.</summary>
+    /// <summary>
+    /// Set while rows are changed in bulk, so the row handler leaves the session to the one call
+    /// made for all of them.
+    /// </summary>
     private bool _changingRows;
 
     // --- Find ---------------------------------------------------------------
@@ -97,6 +100,8 @@ public partial class MainWindow : Window
         {
             if (group.Key is not PreviewGroup key) continue;
             if (expanded is { } open) key.IsExpanded = open;
+            // A group rebuilt by the view is open already.
+            else if (key.IsExpanded) continue;
 
             if (key.IsExpanded) PreviewGrid.ExpandRowGroup(group, true);
             else PreviewGrid.CollapseRowGroup(group, true);
@@ -133,22 +138,16 @@ public partial class MainWindow : Window
         }
     }
 
-    /// <summary>The group figures, the find note and the Skip buttons, after anything that moves them.</summary>
+    /// <summary>The group figures and the Skip buttons, after anything that moves them.</summary>
     private void ShowPreviewState()
     {
         var shown = _rows.Where(Passes).ToList();
         Summarize(shown);
 
         var filtering = _appliedFilter.Length > 0;
-        var hiddenBilling = filtering ? _rows.Count(IsHiddenAndIncluded) : 0;
-        FilterSummary.Text = !filtering
-            ? string.Empty
-            : $"{shown.Count} of {_rows.Count} line(s) shown"
-              + (hiddenBilling > 0 ? $"\n{hiddenBilling} hidden line(s) still bill" : string.Empty);
-
         ClearFilterButton.IsEnabled = filtering || !string.IsNullOrEmpty(FilterBox.Text);
         SkipShownButton.IsEnabled = filtering && shown.Any(IsIncluded);
-        SkipOthersButton.IsEnabled = hiddenBilling > 0;
+        SkipOthersButton.IsEnabled = filtering && _rows.Any(IsHiddenAndIncluded);
         SkipAllButton.IsEnabled = _rows.Any(IsIncluded);
         SkipNoneButton.IsEnabled = _rows.Any(IsSkipped);
     }

@@ -141,7 +141,7 @@ public partial class MainWindow : Window
         var isTest = TestSubmissionBox.IsChecked ?? false;
 
         // Reusing an interchange number is never a silent side effect of generating.
-        if (!await ConfirmNumberReuse())
+        if (!await ConfirmNumberReuseForAllMonths())
             return;
 
         // A run that reached a later month and fails there has still written, and spent the number on,

@@ -202,20 +202,22 @@ public sealed partial class BatchSession
     };
 
     var file = builder.Build(month.Batch.Subscribers, parameters);
-    var path = Path.Combine(outputDirectory, builder.FileName(parameters));
+    var path = Path.Combine(OutputLayout.Under(outputDirectory).ClaimFiles(), builder.FileName(parameters));
     File.WriteAllBytes(path, Encoding.ASCII.GetBytes(file));
 
     // A second copy of the same lines, on a person's desk. A warning is no
     // reason to throw away a file that validated: it is recorded and the
     // file still reports success.
     var (spreadsheet, warning) = WriteReadableCopy(month, path, parameters, constants);
-    // Struck days are gathered per month, so the not-billed log beside each claim file names only
+    // Struck days are gathered per month, so the not-billed entries for each claim file name only
     // that month's days.
     var struck = StruckRows(month.Month);
     var (notBilled, notBilledWarning, struckCount) =
       WriteNotBilled(outputDirectory, Path.GetFileName(path), parameters, struck);
+    var changes = ChangesIn(month.Month);
+    var (changed, changedWarning) = WriteChanges(outputDirectory, Path.GetFileName(path), parameters, changes);
     return new GeneratedFile(month.Month, path, controls, month.Batch, struck,
-      spreadsheet, warning, notBilled, notBilledWarning, struckCount);
+      spreadsheet, warning, notBilled, notBilledWarning, struckCount, changes, changed, changedWarning);
   }
 
   /// <summary>
@@ -239,7 +241,7 @@ public sealed partial class BatchSession
   }
 
   /// <summary>
-  /// The days left out, beside the file they were left out of. Added to rather than
+  /// The days left out, in the output folder's workbooks folder. Added to rather than
   /// overwritten: a batch that gets corrected and resent, or the same month prepared
   /// first on one day and again on the next, must not lose what it said before.
   /// </summary>
@@ -253,7 +255,7 @@ public sealed partial class BatchSession
     if (struck.Count == 0) return (null, null, 0);
     try
     {
-      var path = Path.Combine(outputDirectory, "Not billed.xlsx");
+      var path = OutputLayout.Under(outputDirectory).WorkbookPath("Not billed.xlsx");
       // The existing log is read into memory and the whole workbook is rewritten, so earlier
       // entries are carried forward rather than replaced.
       var existing = File.Exists(path) ? File.ReadAllBytes(path) : null;

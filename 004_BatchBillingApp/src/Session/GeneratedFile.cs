@@ -22,9 +22,9 @@ public sealed record GeneratedFile(
     ControlNumbers Numbers,
     AssembledBatch Batch,
     IReadOnlyList<StruckDay> StruckRows,
-    string CopyPath,
+    string? CopyPath,
     string? CopyProblem,
-    string NotBilledPath,
+    string? NotBilledPath,
     string? NotBilledProblem,
     int NotBilledCount,
     // The run's own line changes, so the close step can show what a person changed.
