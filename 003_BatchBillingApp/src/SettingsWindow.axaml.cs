@@ -24,7 +24,7 @@ public partial class SettingsWindow : Window
         try
         {
             _loaded = _store.Load();
-            CurrentText.Text = "Now using the " + _loaded.Describe().Trim() + ".";
+            CurrentText.Text = "In use: " + _loaded.Describe();
         }
         catch (Exception ex)
         {

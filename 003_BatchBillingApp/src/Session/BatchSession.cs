@@ -108,7 +108,7 @@ public sealed partial class BatchSession
     : BilledMonth is { } m ? [m] : [];
 
   /// <summary>Every claim line, for the Preview window to show and the person to strike out.</summary>
-  public IReadOnlyList<PreviewLine> Preview() => Months
+  public IReadOnlyList<PreviewLine> Preview() => (_excluded.Count == 0 ? Months : Batches(withStruck: true))
     .SelectMany(month => month.Batch.Subscribers
       .SelectMany(s => s.Claims.SelectMany(c =>
         c.Lines.Select(l => new PreviewLine(
@@ -288,11 +288,17 @@ public sealed partial class BatchSession
     if (Mapping is null) return;
 
     // Struck-off days never reach the batches.
+    Months = Batches(withStruck: false);
+  }
+
+  /// <summary>The rows grouped by month; with the struck days too for the preview, which shows them unticked.</summary>
+  private IReadOnlyList<MonthBatch> Batches(bool withStruck)
+  {
     var all = Rows.Select(RowRecordFactory.ToRecord)
-      .Where(r => !_excluded.ContainsKey(Key(r.ClientId, r.StartDate, r.ProcedureCode)))
+      .Where(r => withStruck || !_excluded.ContainsKey(Key(r.ClientId, r.StartDate, r.ProcedureCode)))
       .ToList();
 
-    Months = IsSplitByMonth
+    return IsSplitByMonth
       ? MonthBatches.ByMonth(all)
       : MonthBatches.AsOne(all, BilledMonth);
   }
