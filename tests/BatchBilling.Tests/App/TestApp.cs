@@ -2,6 +2,8 @@ using Avalonia;
 using Avalonia.Headless;
 
 [assembly: AvaloniaTestApplication(typeof(BatchBilling.Tests.App.TestApp))]
+// The screens share the program's settings and shared folder, so the tests run one at a time.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 
 namespace BatchBilling.Tests.App;
 
