@@ -114,7 +114,7 @@ public class RemittanceConversionTests
     }
 
     /// <summary>The first data row's value under a heading, as a number or text.</summary>
-    private static object Value(XLWorkbook book, string sheet, string heading)
+    internal static object Value(XLWorkbook book, string sheet, string heading)
     {
         var ws = book.Worksheet(sheet);
         var column = ws.Row(1).CellsUsed().Single(c => c.GetString() == heading).Address.ColumnNumber;
