@@ -75,10 +75,13 @@ public class App : Application
         }
         catch (Exception ex)
         {
-            // A failure while routing leaves no window to close, so the app is ended with exit
-            // code 1 after the report.
+            // A failure while routing leaves only the Problem window: closing it ends the app with exit
+            // code 1, or the app ends at once when none could be shown.
             Report(ex, fatal: true);
-            desktop.Shutdown(1);
+            if (desktop.Windows.OfType<ProblemWindow>().LastOrDefault() is { } problem)
+                problem.Closed += (_, _) => desktop.Shutdown(1);
+            else
+                desktop.Shutdown(1);
         }
 
         base.OnFrameworkInitializationCompleted();
@@ -239,7 +242,9 @@ public class App : Application
         }
         catch (Exception) { }
 
-        Show(ex.Message, fatal, wroteTo);
+        // A handler's failure raised through reflection says only that; the failure's own message is shown.
+        Show((ex is System.Reflection.TargetInvocationException { InnerException: not null } ? ex.GetBaseException() : ex).Message,
+            fatal, wroteTo);
     }
 
     /// <summary>
@@ -251,10 +256,16 @@ public class App : Application
     {
         try
         {
-            if (Application.Current is null || !Dispatcher.UIThread.CheckAccess())
+            // With no application the window system never came up, and nothing posted would ever run.
+            if (Application.Current is null)
             {
-                // Off the UI thread, or with no application, the window is posted to the UI
-                // thread; if posting throws, the native message is used instead.
+                Fallback(message, fatal, logPath);
+                return;
+            }
+            if (!Dispatcher.UIThread.CheckAccess())
+            {
+                // Off the UI thread the window is posted to the UI thread; if posting throws, the
+                // native message is used instead.
                 Dispatcher.UIThread.Post(() => Present(message, fatal, logPath));
                 return;
             }

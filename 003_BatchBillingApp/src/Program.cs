@@ -1,5 +1,9 @@
 using System;
+using System.Linq;
+using System.Threading;
 using Avalonia;
+using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Threading;
 
 namespace BatchBilling.App;
 
@@ -16,6 +20,14 @@ internal static class Program
         catch (Exception ex)
         {
             App.ReportStartupFailure(ex);
+            // The window system's loop has ended, so it runs again for as long as the Problem window is open.
+            if ((Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.Windows
+                    .OfType<ProblemWindow>().LastOrDefault() is { } problem)
+            {
+                using var closed = new CancellationTokenSource();
+                problem.Closed += (_, _) => closed.Cancel();
+                Dispatcher.UIThread.MainLoop(closed.Token);
+            }
             return 1;
         }
     }
