@@ -85,10 +85,16 @@ public partial class MainWindow : Window
             [FileDialogs.Workbooks, FileDialogs.AllFiles], Path.GetDirectoryName(_workbookPath));
         if (path is null) return false;
 
+        UseWorkbook(path);
+        return true;
+    }
+
+    /// <summary>Bills from the workbook at <paramref name="path"/>, as choosing it in the picker does.</summary>
+    internal void UseWorkbook(string path)
+    {
         _workbookPath = path;
         WorkbookBox.Text = path;
         ApplyJourneyGate();
-        return true;
     }
 
     /// <summary>The map saved in Settings, else the standard map; null when there is neither.</summary>

@@ -383,19 +383,33 @@ public partial class MainWindow : Window
 
     private async void OnExportPreview(object? sender, RoutedEventArgs e)
     {
-        // The export holds what the grid shows, struck lines included.
-        var lines = _rows.Where(Passes).Select(r => r.Current).ToList();
-        if (lines.Count == 0)
+        if (!_rows.Any(Passes))
         {
             StatusText.Text = "There are no lines to export.";
             return;
         }
 
-        var now = DateTimeOffset.Now;
-        var path = await FileDialogs.SaveAsync(this, "Save the preview", PreviewWorkbook.FileName(now),
+        var path = await FileDialogs.SaveAsync(this, "Save the preview", PreviewWorkbook.FileName(DateTimeOffset.Now),
             [FileDialogs.Workbooks], OutputBox.Text);
-        if (path is null) return;
+        if (path is null || !ExportPreview(path)) return;
 
+        try
+        {
+            Shell.Open(path);
+        }
+        catch (Exception error)
+        {
+            SupportLog.Failure("opening the exported preview", error);
+            StatusText.Text += $" It could not be opened ({error.Message}); it is at {path}.";
+        }
+    }
+
+    /// <summary>Writes the lines the grid shows to the workbook at <paramref name="path"/>; false when it could not be written.</summary>
+    internal bool ExportPreview(string path)
+    {
+        // The export holds what the grid shows, struck lines included.
+        var lines = _rows.Where(Passes).Select(r => r.Current).ToList();
+        var now = DateTimeOffset.Now;
         try
         {
             var about = new PreviewExport(CurrentProvider()?.Name, _session.WorkbookName,
@@ -405,12 +419,13 @@ public partial class MainWindow : Window
             using (var stream = File.Create(path))
                 PreviewWorkbook.Build(stream, lines, about, Agreements());
             StatusText.Text = $"Exported {lines.Count} line(s) to {Path.GetFileName(path)}.";
-            Shell.Open(path);
+            return true;
         }
         catch (Exception error)
         {
             SupportLog.Failure("exporting the preview", error);
             StatusText.Text = $"The preview could not be exported ({error.Message}). If the file is open in Excel, close it and try again.";
+            return false;
         }
     }
 
