@@ -79,11 +79,11 @@ public sealed class HelpTests : IDisposable
         Environment.SetEnvironmentVariable(Feed, core.Url);
         var window = Open(Registered(core.Url));
         var generate = window.FindControl<Button>("GenerateButton")!;
-        Assert.StartsWith("Registered until", Text(window, "RegistrationText"));
+        Assert.StartsWith("The registration ran out on", Text(window, "RegistrationText"));
 
         Click(window.FindControl<Button>("UpdateButton")!);
         Until(() => Text(window, "StatusText").Contains("could not be confirmed"));
-        Assert.StartsWith("Registered until", Text(window, "RegistrationText"));
+        Assert.StartsWith("The registration ran out on", Text(window, "RegistrationText"));
 
         refuse = true;
         Click(window.FindControl<Button>("UpdateButton")!);
@@ -182,14 +182,15 @@ public sealed class HelpTests : IDisposable
         return window;
     }
 
-    /// <summary>A registration valid for a month, saved as SetupWindow saves an enrolment, whose Core is <paramref name="core"/>.</summary>
+    /// <summary>A registration that ran out yesterday (the tests stay behind the licence), saved as SetupWindow saves an
+    /// enrolment, whose Core is <paramref name="core"/>.</summary>
     private RegistrationStore Registered(string core)
     {
         var store = new RegistrationStore(Path.Combine(_dir, "registration.dat"));
         var now = DateTimeOffset.UtcNow;
         store.Save(new StoredRegistration
         {
-            Registration = new Registration("install-1", core, core + "connect/token", now.AddDays(30), now),
+            Registration = new Registration("install-1", core, core + "connect/token", now.AddDays(-1), now.AddYears(-1), now.AddDays(-2)),
             Provider = new ProviderPayload { Name = "Helping Hands", SubmitterId = "SUB1", TaxId = "411234567" }.ToBillingProvider(),
             ClientSecret = "secret",
         });
