@@ -47,9 +47,13 @@ public partial class MapDesignerWindow : Window
     {
         var path = await FileDialogs.OpenAsync(this, "Choose your billing workbook", [FileDialogs.Workbooks, FileDialogs.AllFiles], StartingFolder);
 
-        if (path is null)
-            return;
+        if (path is not null)
+            ReadWorkbook(path);
+    }
 
+    /// <summary>Reads the chosen workbook's header row and matches the fields to its columns.</summary>
+    internal void ReadWorkbook(string path)
+    {
         try
         {
             using var stream = File.OpenRead(path);
@@ -109,7 +113,10 @@ public partial class MapDesignerWindow : Window
     /// Save is enabled only after a workbook loads, so _workbookPath is normally set here; the null
     /// check still stops Save before that.
     /// </summary>
-    private async void OnSave(object? sender, RoutedEventArgs e)
+    private async void OnSave(object? sender, RoutedEventArgs e) => await SaveAsync();
+
+    /// <summary>Checks the matches and writes the map to <paramref name="path"/>, or where the save picker says when null.</summary>
+    internal async Task SaveAsync(string? path = null)
     {
         if (_workbookPath is null)
             return;
@@ -160,7 +167,7 @@ public partial class MapDesignerWindow : Window
                 }
             }
 
-            var path = await FileDialogs.SaveAsync(this, "Save the import map", "import-map.json", [FileDialogs.ImportMaps], MapFolder);
+            path ??= await FileDialogs.SaveAsync(this, "Save the import map", "import-map.json", [FileDialogs.ImportMaps], MapFolder);
 
             if (path is null)
                 return;

@@ -58,7 +58,8 @@ public partial class RegisterWindow : Window, ILockBookmarkable
     private readonly PlaintextScratch _scratch = new();
 
     // What this window last looked like, from whoever opened it; null opens it at the front.
-    private readonly string? _at;
+    // Cleared once the window is back there, so the reload after every save keeps what was chosen since.
+    private string? _at;
 
     /// <summary>
     /// A page of the register, in the tab order the provider builds it in: home, then the client who
@@ -146,8 +147,17 @@ public partial class RegisterWindow : Window, ILockBookmarkable
 
         Reselect(HomesGrid, _homes, BookmarkText.Value(_at, HomeKey), r => r.Home.HomeId);
         Reselect(ClientsGrid, _clients, BookmarkText.Value(_at, ClientKey), r => r.Client.ClientId);
+        // The agreements listed are the chosen client's, so the bookmarked agreement's client is chosen first.
+        if (Agreement(BookmarkText.Value(_at, AgreementKey)) is { } agreement)
+        {
+            _loading = true;
+            Choose(AgreementClient, agreement.ClientId);
+            RefreshAgreements();
+            _loading = false;
+        }
         Reselect(AgreementsGrid, _agreements, BookmarkText.Value(_at, AgreementKey), r => r.Agreement.AgreementId);
         Reselect(LinesGrid, _lines, BookmarkText.Value(_at, LineKey), r => r.Line.LineId);
+        _at = null;
     }
 
     /// <summary>

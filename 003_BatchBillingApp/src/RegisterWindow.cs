@@ -578,6 +578,12 @@ public partial class RegisterWindow : Window, ILockBookmarkable
             return;
         }
 
+        await AttachAsync(agreement, path);
+    }
+
+    /// <summary>Attaches the PDF at <paramref name="path"/> to <paramref name="agreement"/>: what the picker's choice does.</summary>
+    internal async Task AttachAsync(ServiceAgreement agreement, string path)
+    {
         try
         {
             var bytes = await File.ReadAllBytesAsync(path);

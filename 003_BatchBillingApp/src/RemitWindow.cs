@@ -89,7 +89,7 @@ public partial class RemitWindow : Window
     /// <summary>
     /// Sniff each new file, so one that is not a remittance advice is marked before anyone presses Convert.
     /// </summary>
-    private void Add(IReadOnlyList<string> paths)
+    internal void Add(IReadOnlyList<string> paths)
     {
         foreach (var path in paths)
         {
