@@ -165,22 +165,10 @@ public partial class MainWindow : Window
         var zip = AppPaths.InShared($"Batch Billing logs {DateTime.Now:yyyy-MM-dd HHmmss}.zip");
         try
         {
-            var logs = Directory.Exists(AppPaths.Logs) ? Directory.GetFiles(AppPaths.Logs) : [];
-            if (logs.Length == 0)
+            if (!GatherLogs(zip))
             {
                 StatusText.Text = "There are no logs to send yet.";
                 return;
-            }
-
-            using (var archive = ZipFile.Open(zip, ZipArchiveMode.Create))
-            {
-                foreach (var log in logs)
-                {
-                    // Shared for writing, since this and other terminals may be writing the log now.
-                    using var source = new FileStream(log, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
-                    using var entry = archive.CreateEntry(Path.GetFileName(log)).Open();
-                    source.CopyTo(entry);
-                }
             }
 
             StatusText.Text = "The logs are in " + zip + ". Attach it to the new mail.";
@@ -195,6 +183,23 @@ public partial class MainWindow : Window
                 ? $"The logs are in {zip}, but the mail could not be started ({error.Message}). Attach the file to a mail to support."
                 : $"The logs could not be gathered ({error.Message}). They are in {AppPaths.Logs}.";
         }
+    }
+
+    /// <summary>Puts every log file into one zip at <paramref name="zip"/>; false when there are no logs.</summary>
+    internal static bool GatherLogs(string zip)
+    {
+        var logs = Directory.Exists(AppPaths.Logs) ? Directory.GetFiles(AppPaths.Logs) : [];
+        if (logs.Length == 0) return false;
+
+        using var archive = ZipFile.Open(zip, ZipArchiveMode.Create);
+        foreach (var log in logs)
+        {
+            // Shared for writing, since this and other terminals may be writing the log now.
+            using var source = new FileStream(log, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
+            using var entry = archive.CreateEntry(Path.GetFileName(log)).Open();
+            source.CopyTo(entry);
+        }
+        return true;
     }
 
     private WhatsNewFacts WhatsNew() => new(RunningVersion, ReleaseNotes.Shipped(), _availableUpdate?.Version);

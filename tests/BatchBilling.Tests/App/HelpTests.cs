@@ -10,6 +10,7 @@ using Avalonia.Threading;
 using BatchBilling.App;
 using BatchBilling.App.Registration;
 using BatchBilling.App.Session;
+using BatchBilling.App.Support;
 using BatchBilling.Data;
 using BatchBilling.Data.Security;
 using BatchBilling.Licensing;
@@ -118,6 +119,20 @@ public sealed class HelpTests : IDisposable
         Assert.Null(operators.Load());
         Assert.Equal("Not signed in", Text(window, "OperatorText"));
         Assert.True(window.FindControl<MenuItem>("MenuSignIn")!.IsVisible);
+    }
+
+    [Fact]
+    public void The_logs_zip_holds_every_log_file()
+    {
+        SupportLog.Write("a line for support");
+        var zip = Path.Combine(_dir, "logs.zip");
+
+        Assert.True(MainWindow.GatherLogs(zip));
+
+        using var archive = System.IO.Compression.ZipFile.OpenRead(zip);
+        Assert.Equal(Directory.GetFiles(AppPaths.Logs).Select(Path.GetFileName).Order(), archive.Entries.Select(e => e.Name).Order());
+        using var support = new StreamReader(archive.GetEntry("support.log")!.Open());
+        Assert.Contains("a line for support", support.ReadToEnd());
     }
 
     [AvaloniaFact]
