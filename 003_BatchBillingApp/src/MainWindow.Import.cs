@@ -103,19 +103,23 @@ public partial class MainWindow : Window
 
     private async void OnCreateStarterWorkbook(object? sender, RoutedEventArgs e)
     {
-        if (MapPath() is not { } mapPath)
+        if (MapPath() is null)
         {
             await Dialogs.WarnAsync(this, NoMap);
             return;
         }
 
+        var path = await FileDialogs.SaveAsync(this, "Save a starter template",
+            StarterWorkbook.FileName(DateOnly.FromDateTime(DateTime.Today)), [FileDialogs.Workbooks]);
+        if (path is not null) await SaveStarterWorkbookAsync(path);
+    }
+
+    /// <summary>Writes the starter template of the map in use to <paramref name="path"/>, as saving it in the picker does.</summary>
+    internal async Task SaveStarterWorkbookAsync(string path)
+    {
         try
         {
-            var mapping = BatchSession.LoadMapping(mapPath);
-            var path = await FileDialogs.SaveAsync(this, "Save a starter template",
-                StarterWorkbook.FileName(DateOnly.FromDateTime(DateTime.Today)), [FileDialogs.Workbooks]);
-            if (path is null) return;
-
+            var mapping = BatchSession.LoadMapping(MapPath() ?? throw new FileNotFoundException(NoMap));
             using (var stream = File.Create(path))
                 StarterWorkbook.Build(stream, mapping, CurrentProvider()?.Name);
             StatusText.Text = "Starter template saved to " + path + ".";

@@ -26,7 +26,8 @@ namespace BatchBilling.Tests.App;
 /// </summary>
 internal sealed class Journey : IDisposable
 {
-    private static readonly string[] Headings =
+    /// <summary>The workbook's headings, in the order of <see cref="Row"/>'s values.</summary>
+    public static readonly string[] Headings =
         ["Client ID", "Last Name", "First Name", "DOB", "MA#", "Service Date", "End Date", "Procedure Code", "Units",
          "Charge", "Principal Diagnosis", "Diagnosis"];
 
@@ -92,16 +93,21 @@ internal sealed class Journey : IDisposable
         File.WriteAllText(MapPath, JsonSerializer.Serialize(map, new JsonSerializerOptions { Converters = { new JsonStringEnumConverter() } }));
     }
 
-    /// <summary>The main window, with the map saved in Settings, output to the temp folder and records of its own.</summary>
-    public MainWindow Open()
+    /// <summary>
+    /// The main window, with the map saved in Settings (or none: the standard map, seeded anew from the one shipped),
+    /// output to the temp folder and records of its own.
+    /// </summary>
+    public MainWindow Open(bool savedMap = true)
     {
         var settings = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "BatchBilling", "settings.json");
         var database = new DatabaseSettingsStore();
-        foreach (var file in new[] { settings, database.FilePath })
+        var standard = AppPaths.InMaps(StandardMap.FileName);
+        foreach (var file in new[] { settings, database.FilePath, standard })
             _global[file] = File.Exists(file) ? File.ReadAllBytes(file) : null;
+        if (_global[standard] is not null) File.Delete(standard);
 
         var saved = AppSettings.Load();
-        saved.MapPath = MapPath;
+        saved.MapPath = savedMap ? MapPath : null;
         saved.OutputDirectory = Output;
         saved.Save();
         database.Save(Records);
@@ -211,8 +217,8 @@ internal sealed class Journey : IDisposable
         Window?.Close();
         Dispatcher.UIThread.RunJobs();
         foreach (var (file, held) in _global)
-            if (held is null) File.Delete(file);
-            else File.WriteAllBytes(file, held);
+            if (held is not null) File.WriteAllBytes(file, held);
+            else if (File.Exists(file)) File.Delete(file);
         SqliteConnection.ClearAllPools();
         Directory.Delete(Folder, recursive: true);
     }

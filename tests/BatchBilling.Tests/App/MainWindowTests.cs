@@ -13,6 +13,7 @@ using BatchBilling.Mapper.Preview;
 using BatchBilling.Mapper.Report;
 using BatchBilling.Mapper.Validate;
 using BatchBilling.Tests.Data;
+using ClosedXML.Excel;
 
 namespace BatchBilling.Tests.App;
 
@@ -137,5 +138,69 @@ public class MainWindowTests
         Assert.Equal(BatchStatus.NeverSent, new DbBatchHistoryStore(connections).All.Single().Status);
         Assert.Equal(ControlNumbers.Aligned(41), new DbControlNumberStore(connections).Read(new(Journey.Provider.SubmitterId, Payer.MinnesotaDhs.Id)));
         Assert.StartsWith("The next file will be number 42", journey.Text("NumbersText"));
+    }
+
+    [AvaloniaFact]
+    public void The_starter_template_has_the_standard_maps_headings_and_a_row_filled_in_it_imports()
+    {
+        using var journey = new Journey();
+        journey.Open(savedMap: false);
+        var path = Path.Combine(journey.Folder, StarterWorkbook.FileName(DateOnly.FromDateTime(DateTime.Today)));
+        // Done at once, unless it had a failure to tell.
+        Assert.True(journey.Window.SaveStarterWorkbookAsync(path).IsCompletedSuccessfully);
+
+        var standard = BatchSession.LoadMapping(StandardMap.Shipped()!);
+        using (var book = new XLWorkbook(path))
+        {
+            var sheet = book.Worksheet(StarterWorkbook.DataSheet);
+            Assert.Equal(standard.Columns.Select(c => c.HeadingText), sheet.Row(1).CellsUsed().Select(c => c.GetString()));
+            var row = Journey.Row("A1", Journey.Day(6));
+            for (var i = 0; i < row.Length; i++)
+                sheet.Cell(2, standard.Columns.Single(c => c.FieldName == Journey.Headings[i]).ColumnNumber).Value = XLCellValue.FromObject(row[i]);
+            book.Save();
+        }
+        journey.Window.UseWorkbook(path);
+        Journey.Click(journey.Named<Button>("ImportButton"));
+
+        var line = Assert.Single(journey.Rows);
+        Assert.Equal(("A1", Journey.Day(6), 100m), (line.Line.ClientId, line.ServiceDate, line.Amount));
+        Assert.StartsWith("1 line(s) for 1 client(s)", journey.Text("ImportSummary"));
+    }
+
+    [AvaloniaFact]
+    public void Last_month_from_the_register_bills_each_day_its_agreement_covers_and_lists_a_client_it_does_not_cover()
+    {
+        using var journey = new Journey();
+        journey.Open(savedMap: false);
+        var connections = new Connections(journey.Records);
+        var register = new ClientRegisterService(new DbClientRegister(connections), new DbClientAgreementStore(connections));
+        var (id, today) = (Journey.Provider.SubmitterId, DateOnly.FromDateTime(DateTime.Today));
+        var month = BillingMonth.Of(today.AddMonths(-1));
+        register.Save(new Home { ProviderId = id, HomeId = "H1", Name = "Maple House", Line1 = "2 Elm St", City = "St. Paul", State = "MN", Zip = "55101" });
+        foreach (var (client, last, first) in new[] { ("A1", "Smith", "Ann"), ("B2", "Jones", "Bob") })
+            register.Save(new RegisteredClient { ProviderId = id, ClientId = client, HomeId = "H1", LastName = last, FirstName = first,
+                DateOfBirth = new(1980, 5, 1), MedicalAssistanceNumber = "0000000" + client[1] });
+        register.Save(new ServiceAgreement { ProviderId = id, AgreementId = "AG1", ClientId = "A1", Number = "PA1",
+            Start = month.FirstDay.AddMonths(-1), End = month.LastDay.AddMonths(1) }, today);
+        // Jones's agreement ended the day before the month began.
+        register.Save(new ServiceAgreement { ProviderId = id, AgreementId = "AG2", ClientId = "B2", Number = "PA2",
+            Start = month.FirstDay.AddMonths(-3), End = month.FirstDay.AddDays(-1) }, today);
+        foreach (var agreement in new[] { "AG1", "AG2" })
+            register.Save(new BillingLine { ProviderId = id, LineId = "L" + agreement, AgreementId = agreement, ProcedureCode = "H2015",
+                DiagnosisCode = "F84.0", Rate = 100m }, today);
+
+        var source = journey.Named<RadioButton>("SourceRegister");
+        source.IsChecked = true;
+        Journey.Click(source);
+        var months = journey.Named<ComboBox>("MonthBox");
+        months.SelectedItem = months.Items.OfType<MonthChoice>().Single(c => c.Month == month);
+        Journey.Click(journey.Named<Button>("ImportButton"));
+
+        Assert.Equal(Enumerable.Range(0, month.LastDay.Day).Select(month.FirstDay.AddDays), journey.Rows.Select(r => r.ServiceDate).Order());
+        Assert.All(journey.Rows, r => Assert.Equal(("A1", 100m), (r.Line.ClientId, r.Amount)));
+        Assert.StartsWith($"{month.LastDay.Day} line(s) for 1 client(s)", journey.Text("ImportSummary"));
+        var problem = Assert.Single(journey.Named<DataGrid>("ProblemsGrid").ItemsSource!.Cast<ProblemRow>());
+        Assert.Equal(("Jones, Bob", "#B2", "Nothing billed"), (problem.Row, problem.Field, problem.Severity));
+        Assert.Contains("has no service agreement covering " + month.Label, problem.Message);
     }
 }
