@@ -354,6 +354,14 @@ public partial class MainWindow : Window
 
     private void OnTestSubmissionChanged(object? sender, RoutedEventArgs e) => UpdateTotals();
 
+    /// <summary>Says which map reads the workbook and where the files go, as Settings keeps them.</summary>
+    private void ShowSetup()
+    {
+        var map = AppSettings.Load().MapPath;
+        SetupSummary.Text = (string.IsNullOrWhiteSpace(map) ? "Columns are read with the standard map" : "Columns are read with " + Path.GetFileName(map))
+            + (string.IsNullOrWhiteSpace(OutputBox.Text) ? "; no output folder is chosen yet." : "; files are saved in " + OutputBox.Text + ".");
+    }
+
     private async void OnBrowseOutput(object? sender, RoutedEventArgs e)
     {
         var folder = await FileDialogs.FolderAsync(this, "Choose where the claim files should go", OutputBox.Text);
@@ -364,6 +372,7 @@ public partial class MainWindow : Window
         settings.Save();
         OutputBox.Text = folder;
         UpdateOutputActions();
+        ShowSetup();
     }
 
     /// <summary>The totals on the Preview and Generate tabs, from the rows and the session as they now stand.</summary>

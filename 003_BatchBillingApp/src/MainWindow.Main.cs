@@ -63,6 +63,7 @@ public partial class MainWindow : Window
 
         OutputBox.Text = AppSettings.Load().OutputDirectory;
         UpdateOutputActions();
+        ShowSetup();
         ApplyJourneyGate();
         UpdateTotals();
         ReloadEntitlement();

@@ -65,6 +65,7 @@ public partial class MainWindow : Window
 
         OutputBox.Text = AppSettings.Load().OutputDirectory;
         UpdateOutputActions();
+        ShowSetup();
         ReopenRecords();
     }
 
