@@ -17,6 +17,8 @@ using BatchBilling.Licensing;
 using Microsoft.Data.Sqlite;
 using Xunit;
 
+using static BatchBilling.Tests.App.Ui;
+
 namespace BatchBilling.Tests.App;
 
 /// <summary>The Help menu, the registration banner, sign-in, updates and the idle lock, behind the licence.</summary>
@@ -222,30 +224,9 @@ public sealed class HelpTests : IDisposable
         Click(dialog.GetLogicalDescendants().OfType<Button>().Single(b => b.Content as string == "Sign in"));
     }
 
-    private static void Click(Control control) =>
-        control.RaiseEvent(new RoutedEventArgs(control is MenuItem ? MenuItem.ClickEvent : Button.ClickEvent));
-
-    private static MenuItem Menu(Window window, string header) =>
-        window.GetLogicalDescendants().OfType<MenuItem>().Single(m => m.Header as string == header);
-
     private static string Text(Window window, string name) => window.FindControl<TextBlock>(name)!.Text ?? string.Empty;
 
     private static IEnumerable<Window> Owned(Window window) => window.OwnedWindows.SelectMany(w => Owned(w).Prepend(w));
-
-    private static void Until(Func<bool> done) => Until(() => done() ? string.Empty : null);
-
-    /// <summary>Runs the UI thread's jobs until <paramref name="found"/> gives something, for up to 30 seconds.</summary>
-    private static T Until<T>(Func<T?> found) where T : class
-    {
-        var end = DateTime.UtcNow.AddSeconds(30);
-        while (true)
-        {
-            Dispatcher.UIThread.RunJobs();
-            if (found() is { } value) return value;
-            Assert.True(DateTime.UtcNow < end, "timed out");
-            Thread.Sleep(10);
-        }
-    }
 
     /// <summary>An HTTP server on 127.0.0.1 answering each request from its path and body.</summary>
     private sealed class Loopback : IDisposable

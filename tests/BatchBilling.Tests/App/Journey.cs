@@ -172,8 +172,7 @@ internal sealed class Journey : IDisposable
         // What was typed or picked settles first, as it has by the time a person clicks.
         Dispatcher.UIThread.RunJobs();
         Assert.True(control.IsEffectivelyEnabled, $"{control.Name ?? control.ToString()} is off");
-        control.RaiseEvent(new RoutedEventArgs(control is MenuItem ? MenuItem.ClickEvent : Button.ClickEvent));
-        Dispatcher.UIThread.RunJobs();
+        Ui.Click(control);
     }
 
     /// <summary>Right-clicks a row (which selects it) and picks a context menu item.</summary>

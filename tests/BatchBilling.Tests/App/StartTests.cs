@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -189,23 +188,10 @@ public class StartTests
         Dispatcher.UIThread.RunJobs();
     }
 
-    private static void Click(Window window, string name)
-    {
-        window.FindControl<Button>(name)!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-        Dispatcher.UIThread.RunJobs();
-    }
+    private static void Click(Window window, string name) => Ui.Click(window.FindControl<Button>(name)!);
 
     /// <summary>Runs the UI thread's work until <paramref name="done"/> (the client and the vault work off it).</summary>
-    private static void Until(Func<bool> done)
-    {
-        var clock = Stopwatch.StartNew();
-        while (!done() && clock.Elapsed < TimeSpan.FromSeconds(60))
-        {
-            Dispatcher.UIThread.RunJobs();
-            Thread.Sleep(10);
-        }
-        Assert.True(done());
-    }
+    private static void Until(Func<bool> done) => Ui.Until(done, seconds: 60);
 
     /// <summary>The windows <paramref name="act"/> shows.</summary>
     private static List<Window> Opened(Action act)

@@ -17,6 +17,8 @@ using BatchBilling.Tests.Remit;
 using ClosedXML.Excel;
 using Xunit;
 
+using static BatchBilling.Tests.App.Ui;
+
 namespace BatchBilling.Tests.App;
 
 /// <summary>The Tools menu's screens, each doing its job on temp SQLCipher stores.</summary>
@@ -33,7 +35,7 @@ public class ToolsTests
         var main = new MainWindow(store);
         main.Show();
 
-        Click(MenuItem(main, "_Clients and agreements..."));
+        Click(Menu(main, "_Clients and agreements..."));
         Assert.Contains("no billing details yet", Said(Answer(main, "OK")));
         Assert.Empty(main.OwnedWindows);
 
@@ -58,7 +60,7 @@ public class ToolsTests
                      ("_Settings...", typeof(SettingsWindow), LockScreen.Settings),
                  })
         {
-            Click(MenuItem(main, item));
+            Click(Menu(main, item));
             var window = Assert.Single(main.OwnedWindows);
             Assert.IsType(type, window);
             Assert.Equal(screen, BatchBilling.App.Screens.KindOf(window));
@@ -290,15 +292,6 @@ public class ToolsTests
     private static Button ButtonSaying(Window window, string content) =>
         window.GetLogicalDescendants().OfType<Button>().Distinct().Single(b => b.Content as string == content);
 
-    private static MenuItem MenuItem(Window window, string header) =>
-        window.GetLogicalDescendants().OfType<MenuItem>().Single(m => m.Header as string == header);
-
-    private static void Click(Control control)
-    {
-        control.RaiseEvent(new RoutedEventArgs(control is MenuItem ? Avalonia.Controls.MenuItem.ClickEvent : Button.ClickEvent));
-        Dispatcher.UIThread.RunJobs();
-    }
-
     /// <summary>The dialog open over <paramref name="owner"/>, answered with the button saying <paramref name="answer"/>.</summary>
     private static Window Answer(Window owner, string answer)
     {
@@ -318,15 +311,7 @@ public class ToolsTests
         Assert.True(task.IsCompletedSuccessfully, window.OwnedWindows.Count > 0 ? Said(window.OwnedWindows[0]) : task.Exception?.ToString());
     }
 
-    private static void Until(Func<bool> done)
-    {
-        for (var i = 0; i < 1000 && !done(); i++)
-        {
-            Dispatcher.UIThread.RunJobs();
-            Thread.Sleep(10);
-        }
-        Assert.True(done());
-    }
+    private static void Until(Func<bool> done) => Ui.Until(done, seconds: 10);
 
     /// <summary>The program's own settings file (AppSettings is global), put back as it was.</summary>
     private sealed class KeptAppSettings : IDisposable
