@@ -28,11 +28,8 @@ public sealed class HelpTests : IDisposable
 
     // The operator session, the database settings and the window settings live in the program's own
     // folders; each test puts them back as they were.
-    private readonly Dictionary<string, byte[]?> _kept = new[]
-    {
-        new OperatorSessionStore().FilePath, new DatabaseSettingsStore().FilePath,
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "BatchBilling", "settings.json"),
-    }.ToDictionary(p => p, p => File.Exists(p) ? File.ReadAllBytes(p) : null);
+    private readonly KeptFiles _kept = new(new OperatorSessionStore().FilePath, new DatabaseSettingsStore().FilePath,
+        KeptFiles.AppSettingsFile);
     private readonly string? _feed = Environment.GetEnvironmentVariable(Feed);
     private readonly string _dir = Directory.CreateTempSubdirectory("bb-help-").FullName;
     private readonly List<Window> _windows = new();
@@ -42,8 +39,7 @@ public sealed class HelpTests : IDisposable
         // Closed here, pass or fail, so no window stays watched by the next test's lock.
         foreach (var window in _windows) window.Close();
         Environment.SetEnvironmentVariable(Feed, _feed);
-        foreach (var (path, bytes) in _kept)
-            if (bytes is null) File.Delete(path); else File.WriteAllBytes(path, bytes);
+        _kept.Dispose();
         SqliteConnection.ClearAllPools();
         Directory.Delete(_dir, recursive: true);
     }

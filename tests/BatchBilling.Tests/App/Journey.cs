@@ -68,7 +68,7 @@ internal sealed class Journey : IDisposable
     public MainWindow Window { get; private set; } = null!;
 
     /// <summary>The program's own files this changes, with what they held (null: absent).</summary>
-    private readonly Dictionary<string, byte[]?> _global = new();
+    private KeptFiles? _global;
 
     public Journey(params object[][] rows)
     {
@@ -99,12 +99,10 @@ internal sealed class Journey : IDisposable
     /// </summary>
     public MainWindow Open(bool savedMap = true)
     {
-        var settings = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "BatchBilling", "settings.json");
         var database = new DatabaseSettingsStore();
         var standard = AppPaths.InMaps(StandardMap.FileName);
-        foreach (var file in new[] { settings, database.FilePath, standard })
-            _global[file] = File.Exists(file) ? File.ReadAllBytes(file) : null;
-        if (_global[standard] is not null) File.Delete(standard);
+        _global = new KeptFiles(KeptFiles.AppSettingsFile, database.FilePath, standard);
+        if (_global.Held(standard)) File.Delete(standard);
 
         var saved = AppSettings.Load();
         saved.MapPath = savedMap ? MapPath : null;
@@ -215,9 +213,7 @@ internal sealed class Journey : IDisposable
     {
         Window?.Close();
         Dispatcher.UIThread.RunJobs();
-        foreach (var (file, held) in _global)
-            if (held is not null) File.WriteAllBytes(file, held);
-            else if (File.Exists(file)) File.Delete(file);
+        _global?.Dispose();
         SqliteConnection.ClearAllPools();
         Directory.Delete(Folder, recursive: true);
     }

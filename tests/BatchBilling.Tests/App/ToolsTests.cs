@@ -30,7 +30,7 @@ public class ToolsTests
     [AvaloniaFact]
     public void The_Tools_menu_opens_each_screen_and_says_so_when_no_provider_is_registered()
     {
-        using var kept = new KeptAppSettings();
+        using var kept = new KeptFiles(KeptFiles.AppSettingsFile);
         var store = new RegistrationStore(Path.Combine(Temp(), "registration.dat"));
         var main = new MainWindow(store);
         main.Show();
@@ -197,7 +197,7 @@ public class ToolsTests
     [AvaloniaFact]
     public void Settings_refuse_a_server_without_a_name_and_keep_a_file_that_the_records_then_open()
     {
-        using var kept = new KeptAppSettings();
+        using var kept = new KeptFiles(KeptFiles.AppSettingsFile);
         var folder = Temp();
         var settingsStore = new DatabaseSettingsStore(Path.Combine(folder, "database.json"));
         var owner = new Window();
@@ -312,20 +312,4 @@ public class ToolsTests
     }
 
     private static void Until(Func<bool> done) => Ui.Until(done, seconds: 10);
-
-    /// <summary>The program's own settings file (AppSettings is global), put back as it was.</summary>
-    private sealed class KeptAppSettings : IDisposable
-    {
-        private readonly string _path = Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "BatchBilling", "settings.json");
-        private readonly byte[]? _was;
-
-        public KeptAppSettings() => _was = File.Exists(_path) ? File.ReadAllBytes(_path) : null;
-
-        public void Dispose()
-        {
-            if (_was is null) File.Delete(_path);
-            else File.WriteAllBytes(_path, _was);
-        }
-    }
 }

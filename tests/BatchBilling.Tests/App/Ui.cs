@@ -35,3 +35,24 @@ internal static class Ui
         }
     }
 }
+
+/// <summary>The program's own files a test changes, put back as they were (removed where there were none) on Dispose.</summary>
+internal sealed class KeptFiles(params string[] paths) : IDisposable
+{
+    /// <summary>The program's settings file (AppSettings keeps it in the user's folder).</summary>
+    public static readonly string AppSettingsFile = Path.Combine(
+        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "BatchBilling", "settings.json");
+
+    private readonly Dictionary<string, byte[]?> _held =
+        paths.Distinct().ToDictionary(p => p, p => File.Exists(p) ? File.ReadAllBytes(p) : null);
+
+    /// <summary>Whether <paramref name="path"/> was there when it was kept.</summary>
+    public bool Held(string path) => _held[path] is not null;
+
+    public void Dispose()
+    {
+        foreach (var (path, bytes) in _held)
+            if (bytes is not null) File.WriteAllBytes(path, bytes);
+            else if (File.Exists(path)) File.Delete(path);
+    }
+}
