@@ -243,13 +243,16 @@ public partial class MainWindow : Window
     }
 
     /// <summary>The provider to bill under: the only one, or the one chosen. Null when there is none or it was cancelled.</summary>
-    private async Task<BillingProvider?> ChooseProviderAsync(ProviderPurpose purpose)
+    /// <summary>The only provider, or the one chosen when there are several; <paramref name="without"/> says what is
+    /// missing when the registration names none.</summary>
+    private async Task<BillingProvider?> ChooseProviderAsync(ProviderPurpose purpose,
+        string without = "there is no provider to bill under")
     {
         var providers = _store.Load()?.ProviderList ?? [];
         if (providers.Count == 1) return providers[0];
         if (providers.Count == 0)
         {
-            await Dialogs.InfoAsync(this, "This computer has no billing details yet, so there is no provider to bill under. " +
+            await Dialogs.InfoAsync(this, $"This computer has no billing details yet, so {without}. " +
                 "An administrator enters them in Core, and they reach this computer the next time it checks in.");
             return null;
         }

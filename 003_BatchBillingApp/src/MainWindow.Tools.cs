@@ -1,7 +1,6 @@
 using Avalonia.Controls;
 using Avalonia.Interactivity;
 using BatchBilling.App.Session;
-using BatchBilling.App.Update;
 
 namespace BatchBilling.App;
 
@@ -51,7 +50,7 @@ public partial class MainWindow : Window
     {
         // The spreadsheet goes where the claim files go, unless the window is told otherwise.
         var folder = string.IsNullOrWhiteSpace(OutputBox.Text) ? AppSettings.Load().OutputDirectory : OutputBox.Text;
-        var window = new RemitWindow(folder ?? string.Empty, UpdateService.CurrentVersion.ToString(3));
+        var window = new RemitWindow(folder ?? string.Empty, RunningVersion);
         await window.ShowTracked(this, LockScreen.Remittances);
     }
 
@@ -85,18 +84,7 @@ public partial class MainWindow : Window
     private async Task<string?> RecordsProviderAsync(string? bookmarked)
     {
         if (bookmarked is not null) return bookmarked;
-
-        var providers = _store.Load()?.ProviderList ?? [];
-        if (providers.Count == 1) return providers[0].SubmitterId;
-        if (providers.Count == 0)
-        {
-            await Dialogs.InfoAsync(this, "This computer has no billing details yet, so there are no records to open. An administrator enters " +
-                "them in Core, and they reach this computer the next time it checks in.");
-            return null;
-        }
-
-        var picker = new ProviderWindow(providers, ProviderPurpose.Records);
-        return await picker.ShowTracked<bool>(this) ? picker.Choice?.SubmitterId : null;
+        return (await ChooseProviderAsync(ProviderPurpose.Records, "there are no records to open"))?.SubmitterId;
     }
 
     private Task RecordsUnreachableAsync(string what) =>
