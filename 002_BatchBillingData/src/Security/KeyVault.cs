@@ -96,8 +96,8 @@ public sealed class KeyVault
     public DataEncryptionKey? Unwrap(WrapRecord record, ReadOnlySpan<byte> secret)
     {
         // A record without a salt was wrapped with a supplied key and cannot be opened from a
-        // secret.
-        if (record.Salt is null)
+        // secret; an empty secret (which Argon2 will not take) opens nothing either.
+        if (record.Salt is null || secret.IsEmpty)
         {
             return null;
         }

@@ -173,6 +173,16 @@ public class StartTests
         Assert.StartsWith("That code did not open it.", badCode.FindControl<TextBlock>("Problem")!.Text);
         badCode.Close();
 
+        foreach (var recovery in new[] { false, true })
+        {
+            var (empty, shut) = Try("", recovery);
+            Assert.False(empty.Unlocked);
+            Assert.Null(shut.Key);
+            Assert.True(empty.IsVisible);
+            Assert.StartsWith(recovery ? "That code did not open it." : "That did not open it.", empty.FindControl<TextBlock>("Problem")!.Text);
+            empty.Close();
+        }
+
         foreach (var (secret, recovery) in new[] { ("correct horse battery", false), (code, true) })
         {
             var (window, gate) = Try(secret, recovery);
