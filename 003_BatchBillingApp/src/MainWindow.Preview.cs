@@ -75,6 +75,7 @@ public partial class MainWindow : Window
         // Regrouping opens every group again; the ones closed with Collapse all stay closed.
         SetGroupsExpanded(null);
         ShowPreviewState();
+        UpdateTotals();
     }
 
     private bool Passes(PreviewRow row) => PreviewFilter.Matches(row.Line, _appliedField, _appliedFilter);
@@ -145,6 +146,7 @@ public partial class MainWindow : Window
         Summarize(shown);
 
         var filtering = _appliedFilter.Length > 0;
+        FilterSummary.Text = filtering ? $"{shown.Count} of {_rows.Count} line(s) shown" : string.Empty;
         ClearFilterButton.IsEnabled = filtering || !string.IsNullOrEmpty(FilterBox.Text);
         SkipShownButton.IsEnabled = filtering && shown.Any(IsIncluded);
         SkipOthersButton.IsEnabled = filtering && _rows.Any(IsHiddenAndIncluded);

@@ -30,6 +30,8 @@ public class PreviewTests
         journey.Named<TextBox>("FilterBox").Text = "smith";
         await Journey.Until(() => journey.Shown().Count == 2);
         Assert.All(journey.Shown(), r => Assert.Equal("A1", r.Line.ClientId));
+        Assert.Equal("2 of 3 line(s) shown", journey.Text("FilterSummary"));
+        Assert.Matches(@"shown\s+2 line\(s\)[^\n]*\n\s+hidden\s+1 line\(s\)", journey.Text("PreviewTotals"));
 
         var export = Path.Combine(journey.Folder, "preview.xlsx");
         Assert.True(journey.Window.ExportPreview(export));
@@ -47,6 +49,8 @@ public class PreviewTests
 
         Journey.Click(journey.Named<Button>("ClearFilterButton"));
         Assert.Equal(3, journey.Shown().Count);
+        Assert.Equal("", journey.Text("FilterSummary"));
+        Assert.DoesNotContain("hidden", journey.Text("PreviewTotals"));
     }
 
     [AvaloniaFact]
