@@ -70,5 +70,7 @@ public partial class MainWindow : Window
         ShowOperator();
         StartIdleLock();
         WarnAboutDiskOnce();
+        if (new UpdateService(null).TakePendingUpdate() is { } updated)
+            StatusText.Text = $"Batch Billing was updated to {updated}.";
     }
 }

@@ -26,10 +26,14 @@ public sealed class HelpTests : IDisposable
 {
     private const string Feed = "BATCHBILLING_UPDATE_FEED";
 
+    /// <summary>Where InstallAsync records the version it started Setup for.</summary>
+    private static readonly string Pending = Path.Combine(
+        Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "BatchBilling", "update-pending.txt");
+
     // The operator session, the database settings and the window settings live in the program's own
     // folders; each test puts them back as they were.
     private readonly KeptFiles _kept = new(new OperatorSessionStore().FilePath, new DatabaseSettingsStore().FilePath,
-        KeptFiles.AppSettingsFile);
+        KeptFiles.AppSettingsFile, Pending);
     private readonly string? _feed = Environment.GetEnvironmentVariable(Feed);
     private readonly string _dir = Directory.CreateTempSubdirectory("bb-help-").FullName;
     private readonly List<Window> _windows = new();
@@ -50,8 +54,14 @@ public sealed class HelpTests : IDisposable
         using var feed = new Loopback((path, _) => path.EndsWith("latest.json")
             ? (200, """{"version":"9.9.0","file":"BatchBilling-Setup.exe","sha256":"00"}""") : (200, "not the installer"));
         Environment.SetEnvironmentVariable(Feed, feed.Url);
+        // An update Setup was started for is announced once, at the next start.
+        Directory.CreateDirectory(Path.GetDirectoryName(Pending)!);
+        File.WriteAllText(Pending, "1.5.0");
+        Assert.Equal("Batch Billing was updated to 1.5.0.", Text(Open(), "StatusText"));
+
         // Without a registration the check-in stops at "not set up" and goes nowhere.
         var window = Open();
+        Assert.DoesNotContain("updated", Text(window, "StatusText"));
         var button = window.FindControl<Button>("UpdateButton")!;
         Click(button);
         Until(() => Text(window, "StatusText").StartsWith("Version 9.9.0 is available") && button.IsEnabled);
@@ -147,6 +157,10 @@ public sealed class HelpTests : IDisposable
         Click(Menu(window, "_What's new..."));
         var news = Until(() => Owned(window).OfType<WhatsNewWindow>().FirstOrDefault());
         Assert.StartsWith($"This copy is version {version}.", news.FindControl<TextBlock>("SubtitleText")!.Text);
+        // The notes shipped beside the program, under the running version's heading.
+        var shown = news.GetLogicalDescendants().OfType<TextBlock>().Select(t => t.Text).ToList();
+        Assert.Contains($"Version {version}", shown);
+        Assert.Contains(shown, t => t?.StartsWith("•  Import and check reads this month's workbook") == true);
         // Closed here: the test waits for the menu's handler, which waits for its dialog.
         news.Close();
     }
