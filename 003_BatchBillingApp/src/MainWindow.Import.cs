@@ -349,7 +349,6 @@ public partial class MainWindow : Window
         }
 
         ApplyPreviewShaping();
-        UpdateTotals();
         UpdateGateState();
     }
 

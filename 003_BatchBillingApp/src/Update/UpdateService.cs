@@ -78,7 +78,7 @@ public sealed class UpdateService
   /// <summary>
   /// Where the version an update was started for is recorded, until the program next takes it.
   /// </summary>
-  private static string PendingUpdatePath => Path.Combine(DataFolder, "update-pending.txt");
+  internal static string PendingUpdatePath => Path.Combine(DataFolder, "update-pending.txt");
 
   /// <summary>Where the helper process reports what it did, since it runs without a console.</summary>
   private static string RelaunchLogPath => Path.Combine(DataFolder, "update-relaunch.log");

@@ -27,8 +27,7 @@ public sealed class HelpTests : IDisposable
     private const string Feed = "BATCHBILLING_UPDATE_FEED";
 
     /// <summary>Where InstallAsync records the version it started Setup for.</summary>
-    private static readonly string Pending = Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "BatchBilling", "update-pending.txt");
+    private static readonly string Pending = BatchBilling.App.Update.UpdateService.PendingUpdatePath;
 
     // The operator session, the database settings and the window settings live in the program's own
     // folders; each test puts them back as they were.
