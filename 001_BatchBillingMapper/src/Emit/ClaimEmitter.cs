@@ -351,7 +351,8 @@ public sealed class ClaimEmitter
         {
             // When a UMPI is present, its value goes out under the secondary qualifier in place of
             // the secondary ID.
-            writer.Append("REF", referring.SecondaryQualifier, referring.Umpi ?? referring.SecondaryId);
+            writer.Append("REF", referring.SecondaryQualifier,
+                string.IsNullOrWhiteSpace(referring.Umpi) ? referring.SecondaryId : referring.Umpi);
         }
     }
 
