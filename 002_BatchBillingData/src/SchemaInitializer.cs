@@ -69,6 +69,8 @@ public sealed class SchemaInitializer
         Ensure("batches", "produced_by_person_id", "INT");
         Ensure("batches", "edited_lines", "INT");
         Ensure("batches", "added_lines", "INT");
+        // When each batch was synced, in the same time type the tables use.
+        Ensure("batches", "synced_utc", _connections.IsSqlite ? "TEXT" : "DATETIMEOFFSET");
     }
 
     private bool ColumnExists(DbConnection connection, string table, string column)

@@ -81,6 +81,15 @@ public class DataStoreTests
     public void Batch_history_adds_sets_status_floors_syncs_and_removes()
     {
         using var db = new CipherFile();
+        // The batches table as an earlier version made it, before its last four columns.
+        using (var old = db.Connections.Open())
+        using (var command = old.CreateCommand())
+        {
+            command.CommandText = "DROP TABLE batches; CREATE TABLE batches (id TEXT PRIMARY KEY, provider_id, payer_id, " +
+                "control_number, file_name, path, generated_utc, is_test, clients, claims, lines, total, status, status_changed_utc, note);";
+            command.ExecuteNonQuery();
+        }
+        new SchemaInitializer(db.Connections).EnsureSchema();
         var history = new DbBatchHistoryStore(db.Connections);
         SubmissionIdentity scope = new("PROV1", "PAYER");
         BatchRecord Batch(string id, int number, string payer = "PAYER") => new()
