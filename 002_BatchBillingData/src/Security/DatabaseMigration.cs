@@ -46,6 +46,24 @@ public sealed class DatabaseMigration
 
     public MigrationOutcome Run(DataEncryptionKey key, DateTimeOffset now)
     {
+        // A marker beside an encrypted file means an earlier run moved the copy into place but
+        // did not scrub the plain file, so that step is finished before the marker is removed.
+        if (File.Exists(Marker) && File.Exists(_encrypted))
+        {
+            Release();
+            try
+            {
+                if (File.Exists(_plaintext))
+                {
+                    PlaintextScratch.Scrub(_plaintext);
+                }
+            }
+            catch (Exception error)
+            {
+                return new MigrationOutcome(MigrationResult.Failed, error.Message);
+            }
+        }
+
         // Clears any work file or marker left by an earlier run that stopped partway, so a
         // half-written copy is never renamed into place.
         Discard();

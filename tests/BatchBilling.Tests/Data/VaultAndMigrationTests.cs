@@ -80,6 +80,11 @@ public class VaultAndMigrationTests
             Assert.Equal(ControlNumbers.Aligned(41), new DbControlNumberStore(connections).Read(Scope));
             Assert.False(migration.IsNeeded());
             Assert.Equal(MigrationResult.NothingToDo, migration.Run(key, DateTimeOffset.UtcNow).Result);
+            // A run that stopped after moving the encrypted file into place still scrubs the plain file.
+            File.Copy(outcome.Backup!, plain);
+            File.WriteAllText(encrypted + ".migrating", "");
+            migration.Run(key, DateTimeOffset.UtcNow);
+            Assert.False(File.Exists(plain));
 
             Assert.Equal(1, migration.ForgetOldBackups(DateTimeOffset.UtcNow));
             Assert.False(File.Exists(stale));
