@@ -109,6 +109,7 @@ public partial class MainWindow : Window
         }
         catch (Exception error)
         {
+            SupportLog.Failure("recording a claim file in the history", error);
             StatusText.Text = "Claim file written. The history could not be updated: " + error.Message;
         }
     }
@@ -166,18 +167,19 @@ public partial class MainWindow : Window
         SupportLog.Write($"Generate done: {written.Count} file(s), {_session.LineCount} line(s), " +
                          $"{_session.ExcludedCount} struck out" + (failure is null ? string.Empty : " - FAILED"));
 
-        // Test files are recorded too, flagged by isTest.
-        foreach (var file in written) RecordInHistory(file, isTest);
-
-        // Red whenever the run failed, even if some files were written.
-        GenerateResult.Foreground = failure is null ? Brushes.DarkGreen : Brushes.Firebrick;
-        GenerateResult.Text = Report(written, isTest, failure);
         StatusText.Text = written.Count switch
         {
             0 => "Nothing was written.",
             1 => "Claim file written.",
             int n => $"{n} claim files written."
         };
+
+        // Test files are recorded too, flagged by isTest.
+        foreach (var file in written) RecordInHistory(file, isTest);
+
+        // Red whenever the run failed, even if some files were written.
+        GenerateResult.Foreground = failure is null ? Brushes.DarkGreen : Brushes.Firebrick;
+        GenerateResult.Text = Report(written, isTest, failure);
         UpdateTotals();
         UpdateGateState();
     }
