@@ -221,7 +221,9 @@ public partial class RateWindow : Window, ILockBookmarkable
         _loading = false;
         if (ClientsGrid.SelectedItem is null)
         {
+            Flush();
             _clientId = null;
+            ShowModel(null);
             RefreshModels();
         }
     }
@@ -338,6 +340,10 @@ public partial class RateWindow : Window, ILockBookmarkable
         LpnWage.Text = Plain(inputs.LicensedPracticalNurseWage);
         AwakeOvernight.IsChecked = inputs.RequiresAwakeOvernight;
         AwakeOvernightResidents.Text = Whole(inputs.ResidentsRequiringAwakeOvernight);
+        CustomizationBox.ItemsSource = _framework.Constants.CustomizationOptions
+            .Select(o => o.Label).ToList();
+        TransportBox.ItemsSource = _framework.Constants.TransportOptions
+            .Select(o => o.Label + " — " + Money(o.AnnualAmount) + " a year").ToList();
         // A stored add-on that matches no option gives -1, which leaves the box with no selection
         // instead of picking a wrong option.
         CustomizationBox.SelectedIndex = CustomizationIndex(inputs.CustomizationHourlyAddOn);
