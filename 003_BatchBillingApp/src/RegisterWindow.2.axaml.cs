@@ -249,10 +249,13 @@ public partial class RegisterWindow : Window, ILockBookmarkable
         // across reloads.
         foreach (var box in new[] { HomeFacilityType, HomeServiceFacilityType })
         {
+            var kept = (box.SelectedItem as FacilityEntry)?.Code;
             box.Items.Clear();
             box.Items.Add(new FacilityEntry(PlaceOfService.NotSet, "Not set"));
             foreach (var type in FacilityTypes.OrderedForBox)
                 box.Items.Add(new FacilityEntry(type.Code, type.Label));
+            if (kept is not null)
+                SelectFacility(box, kept);
         }
 
         Status.Text = $"{data.Homes.Count} homes · {data.Clients.Count} clients · {data.Modifiers.Count} modifiers.";
@@ -355,11 +358,11 @@ public partial class RegisterWindow : Window, ILockBookmarkable
             };
             var saved = App.Register.SaveHome(home);
 
-            Status.Text = $"Saved {saved.Name}.";
             // This is set before Reload so the rebuilt rows already mark the saved home as in the
             // editor.
             selectedHome.Id = saved.Id;
             Reload();
+            Status.Text = $"Saved {saved.Name}.";
             // After Reload, the editor is filled again from the stored home, so it shows what was
             // kept rather than what was typed.
             LoadHome(saved.Id ?? 0);
@@ -391,8 +394,8 @@ public partial class RegisterWindow : Window, ILockBookmarkable
             // clients stay closed and the message is shown.
             new BatchBilling.AppCore.RegisterService(App.Data).DeactivateHome(homeId);
 
-            Status.Text = $"{homeName} is closed.";
             Reload();
+            Status.Text = $"{homeName} is closed.";
         }
         catch (InvalidOperationException error)
         {
@@ -456,11 +459,11 @@ public partial class RegisterWindow : Window, ILockBookmarkable
             // BuildAgreement turns the form fields into an agreement.
             var savedAgreement = App.Register.AddAgreement(client.Id.Value, BuildAgreement());
 
-            Status.Text = $"Added agreement {savedAgreement.Number}.";
             // This is set before Reload so the rebuilt agreement rows mark the new agreement.
             selectedAgreement.Id = savedAgreement.Id;
             DiscardNewLineSelection();
             Reload();
+            Status.Text = $"Added agreement {savedAgreement.Number}.";
             // The new agreement row is found again by Id, because Reload and the grid rebuild
             // create new row objects.
             LoadAgreementById(client.Id.Value, savedAgreement.Id ?? 0);
@@ -491,8 +494,8 @@ public partial class RegisterWindow : Window, ILockBookmarkable
             // The status shows whatever message UpdateAgreement returns.
             var message = App.Register.UpdateAgreement(client.Id.Value, agreementId, agreement);
 
-            Status.Text = message;
             Reload();
+            Status.Text = message;
             LoadAgreementById(client.Id.Value, agreementId);
         }
         catch (InvalidOperationException error)
@@ -516,8 +519,8 @@ public partial class RegisterWindow : Window, ILockBookmarkable
         {
             var message = App.Register.DeactivateAgreement(client.Id.Value, agreementId);
 
-            Status.Text = message;
             Reload();
+            Status.Text = message;
             LoadAgreementById(client.Id.Value, agreementId);
         }
         catch (InvalidOperationException error)
@@ -620,8 +623,8 @@ public partial class RegisterWindow : Window, ILockBookmarkable
             var message = App.Register.UpdateLine(
                 selectedLine.Agreement!.Value, lineId, BuildLine(selectedLine.Agreement.Value));
 
-            Status.Text = message;
             Reload();
+            Status.Text = message;
             LoadLine(lineId);
         }
         catch (InvalidOperationException error)
@@ -641,8 +644,8 @@ public partial class RegisterWindow : Window, ILockBookmarkable
             var message = App.Register.DeactivateLine(
                 selectedLine.Agreement!.Value, lineId);
 
-            Status.Text = message;
             Reload();
+            Status.Text = message;
             LoadLine(lineId);
         }
         catch (InvalidOperationException error)
