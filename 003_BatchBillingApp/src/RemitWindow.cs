@@ -244,7 +244,7 @@ public partial class RemitWindow : Window
     {
         // Describe runs after every change to the queue so Convert tracks whether anything is
         // queued.
-        ConvertButton.IsEnabled = _queue.Count > 0;
+        ConvertButton.IsEnabled = _queue.Count > 0 && !Busy.IsVisible;
     }
 
     /// <summary>
