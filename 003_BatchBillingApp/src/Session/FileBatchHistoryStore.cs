@@ -11,6 +11,7 @@ public sealed class FileBatchHistoryStore : IBatchHistoryStore
 {
   private readonly string _path;
   private List<BatchRecord> _batches;
+  private bool _readFailed;
 
   private static readonly JsonSerializerOptions Format = new() { WriteIndented = true };
 
@@ -97,8 +98,9 @@ public sealed class FileBatchHistoryStore : IBatchHistoryStore
     }
     catch (Exception)
     {
-      // A record that cannot be read is better lost than refusing to start: the
-      // files it named are still on the disk.
+      // A record that cannot be read is kept aside at the next Save rather than refusing to
+      // start: the files it named are still on the disk.
+      _readFailed = true;
       return [];
     }
   }
@@ -107,6 +109,10 @@ public sealed class FileBatchHistoryStore : IBatchHistoryStore
   {
     var folder = Path.GetDirectoryName(_path);
     if (!string.IsNullOrEmpty(folder)) Directory.CreateDirectory(folder);
+
+    if (_readFailed && File.Exists(_path))
+      File.Copy(_path, _path + ".unreadable-" + DateTimeOffset.UtcNow.ToString("yyyyMMddHHmmssfff"), overwrite: false);
+    _readFailed = false;
 
     // Written whole, so a crash part-way through cannot leave half a record.
     var temporary = _path + ".tmp";

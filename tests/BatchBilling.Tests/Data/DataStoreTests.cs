@@ -1,4 +1,5 @@
 using System.Text;
+using BatchBilling.App.Session;
 using BatchBilling.Data;
 using BatchBilling.Data.Security;
 using BatchBilling.Mapper.Envelope;
@@ -120,6 +121,13 @@ public class DataStoreTests
         Assert.True(history.Remove("b9"));
         Assert.False(history.Remove("b9"));
         Assert.Equal(["b5", "b6"], history.All.Select(b => b.Id));
+
+        // The file record the program falls back to sets an unreadable file aside before writing over it.
+        string file = Path.Combine(db.Folder, "batches.json");
+        System.IO.File.WriteAllText(file, "{ broken");
+        new FileBatchHistoryStore(file).Add(Batch("b7", 7));
+        Assert.Equal("{ broken", System.IO.File.ReadAllText(Directory.GetFiles(db.Folder, "batches.json.unreadable-*").Single()));
+        Assert.Equal("b7", new FileBatchHistoryStore(file).All.Single().Id);
     }
 
     [Fact]
