@@ -71,9 +71,11 @@ public sealed class FileClientAgreementStore : IClientAgreementStore
 
             var list = JsonSerializer.Deserialize<List<ClientAgreement>>(File.ReadAllText(_path), Options)
                        ?? [];
-            // A duplicate key in the file throws here and is caught below, so the whole file then
-            // reads as empty.
-            return list.ToDictionary(a => Key(a.ProviderId, a.ClientId), a => a, StringComparer.Ordinal);
+            // A duplicate key in the file keeps the last entry with that key.
+            var entries = new Dictionary<string, ClientAgreement>(StringComparer.Ordinal);
+            foreach (var a in list)
+                entries[Key(a.ProviderId, a.ClientId)] = a;
+            return entries;
         }
         catch (Exception)
         {
@@ -84,7 +86,9 @@ public sealed class FileClientAgreementStore : IClientAgreementStore
     private void Write()
     {
         Directory.CreateDirectory(Path.GetDirectoryName(_path)!);
-        File.WriteAllText(_path, JsonSerializer.Serialize(
+        var temp = _path + ".tmp";
+        File.WriteAllText(temp, JsonSerializer.Serialize(
             _entries.Values.OrderBy(a => a.ClientId).ToList(), Options));
+        File.Move(temp, _path, overwrite: true);
     }
 }
