@@ -131,10 +131,10 @@ public sealed class UpdateService
   }
 
   /// <summary>
-  /// Build is -1 when a version has only two parts, so "1.2" normalizes to 1.2 and compares lower
-  /// than 1.2.0.
+  /// Build is -1 when a version has only two parts, so it is taken as 0 and "1.2" normalizes to
+  /// 1.2.0.
   /// </summary>
-  private static Version Normalized(Version v) => new(v.Major, v.Minor, v.Build);
+  private static Version Normalized(Version v) => new(v.Major, v.Minor, Math.Max(v.Build, 0));
 
   /// <summary>
   /// Downloads the installer, refuses to run it unless it is the one we published, and starts it.

@@ -71,6 +71,13 @@ public sealed class HelpTests : IDisposable
         Assert.Contains("does not match its published checksum", Text(window, "StatusText"));
         Assert.True(window.IsVisible);
 
+        // A feed version with two parts is compared as x.y.0.
+        using var shortFeed = new Loopback((_, _) => (200, """{"version":"9.9"}"""));
+        Environment.SetEnvironmentVariable(Feed, shortFeed.Url);
+        window = Open();
+        Click(window.FindControl<Button>("UpdateButton")!);
+        Until(() => Text(window, "StatusText").StartsWith("Version 9.9 is available"));
+
         // The placeholder address does not resolve: the program says the service could not be reached.
         Environment.SetEnvironmentVariable(Feed, null);
         window = Open();
