@@ -246,7 +246,8 @@ public static class BatchCsv
             ("Name", referring.LastOrOrganizationName),
             ("First", referring.FirstName),
             ("ID", identifierIsUmpi ? null : Qualified(referring.IdentifierQualifier, referring.Identifier)),
-            ("REF", Qualified(referring.SecondaryQualifier, referring.Umpi ?? referring.SecondaryId)));
+            ("REF", Qualified(referring.SecondaryQualifier,
+                string.IsNullOrWhiteSpace(referring.Umpi) ? referring.SecondaryId : referring.Umpi)));
     }
 
     private static string? OrderingProviderText(OrderingProvider? ordering)
