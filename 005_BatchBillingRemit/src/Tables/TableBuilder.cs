@@ -148,15 +148,15 @@ public static class TableBuilder
             "Service Date", "Line Paid", "Units Paid",
             "Check/EFT Trace #",
             r => Join(r.Text("Patient Last Name"), r.Text("Patient First Name")));
-        var (monthly, allPatients) = RateReports.MonthlyTables(rateItems);
+        var (monthly, byMonthRate) = RateReports.MonthlyTables(rateItems);
         // Per-patient totals are built from claim rows, not service rows, so zero-service claims
         // still count toward them.
-        var totalMonthly = PatientTotals.Build(claimRows);
-        RateReports.AddPatientRates(totalMonthly, rateItems, "Patient ID",
+        var patientTotals = PatientTotals.Build(claimRows);
+        RateReports.AddPatientRates(patientTotals, rateItems, "Patient ID",
             "Check/EFT Trace #");
 
-        return new RemittanceTables(patientRows, claimRows, totalMonthly,
-            monthly, allPatients, adjustmentRows, paymentRows, ledgerRows);
+        return new RemittanceTables(patientRows, claimRows, patientTotals,
+            monthly, byMonthRate, adjustmentRows, paymentRows, ledgerRows);
     }
 
     private static Row PaymentContext(Transaction txn)
@@ -311,9 +311,9 @@ public static class TableBuilder
         // A null service gives empty composites, so every procedure column is still written, as
         // empty strings.
         var procedure = service?.Svc.Composite(1, txn.Delimiters)
-            ?? (IReadOnlyList<string>)Array.Empty<string>();
+            ?? Array.Empty<string>();
         var original = service?.Svc.Composite(6, txn.Delimiters)
-            ?? (IReadOnlyList<string>)Array.Empty<string>();
+            ?? Array.Empty<string>();
         var rendering = Elements.Name(service == null ? null : Named(service, "82"));
         // A null service has no adjustments, so every total below is 0 and the Adj columns are all
         // blank.

@@ -34,8 +34,8 @@ public static class EnvelopeValidator
         Segment? st = null;        // the transaction set currently open, if any.
         // Needed because SE01 counts from ST, not from the start of the file.
         int stPosition = 0;        // where that transaction set's ST was, to count it from.
-        int iseCount = 0;          // functional groups counted inside the open ISA/IEA pair (IEA01).
-        int gsCount = 0;           // transaction sets counted inside the open GS/GE pair (GE01).
+        int groupCount = 0;        // functional groups counted inside the open ISA/IEA pair (IEA01).
+        int setCount = 0;          // transaction sets counted inside the open GS/GE pair (GE01).
 
         foreach (Segment segment in segments)
         {
@@ -53,7 +53,7 @@ public static class EnvelopeValidator
                     }
 
                     isa = segment;
-                    iseCount = 0;
+                    groupCount = 0;
                     break;
 
                 case "GS":
@@ -68,10 +68,10 @@ public static class EnvelopeValidator
                     }
 
                     gs = segment;
-                    gsCount = 0;
+                    setCount = 0;
                     // The group is counted at its GS, even when that GS sits outside an ISA, so
                     // IEA01 is compared against every GS seen since the last ISA.
-                    iseCount++;
+                    groupCount++;
                     break;
 
                 case "ST":
@@ -91,7 +91,7 @@ public static class EnvelopeValidator
                     stPosition = segment.Position;
                     // Every ST counts toward GE01, whatever its set type, so a non-835 set still
                     // has to be declared in the group's count.
-                    gsCount++;
+                    setCount++;
                     if (segment.Element(1) != "835")
                     {
                         string set = segment.Element(1);
@@ -146,11 +146,11 @@ public static class EnvelopeValidator
 
                     // The counted total goes through SameControl as a string, so a zero-padded
                     // GE01 such as "0003" matches 3.
-                    if (!SameControl(segment.Element(1), gsCount.ToString()))
+                    if (!SameControl(segment.Element(1), setCount.ToString()))
                     {
                         string declared = segment.Element(1);
                         findings.Error("X12_GE_COUNT", $"GE01 declares {(declared.Length == 0 ? "(blank)" : declared)} transaction sets " +
-                            $"but {gsCount} were counted", source, "", location, tag);
+                            $"but {setCount} were counted", source, "", location, tag);
                     }
 
                     if (!SameControl(segment.Element(2), gs.Element(6)))
@@ -158,7 +158,7 @@ public static class EnvelopeValidator
                         findings.Error("X12_GS_GE_CONTROL", "GE02 control number does not match GS06", source, "", location, tag);
                     }
 
-                    // GS is cleared but gsCount is not. It restarts only at the next GS, which is
+                    // GS is cleared but setCount is not. It restarts only at the next GS, which is
                     // the only place it is read again.
                     gs = null;
                     break;
@@ -172,11 +172,11 @@ public static class EnvelopeValidator
                         break;
                     }
 
-                    if (!SameControl(segment.Element(1), iseCount.ToString()))
+                    if (!SameControl(segment.Element(1), groupCount.ToString()))
                     {
                         string declared = segment.Element(1);
                         findings.Error("X12_IEA_COUNT", $"IEA01 declares {(declared.Length == 0 ? "(blank)" : declared)} functional groups " +
-                            $"but {iseCount} were counted", source, "", location, tag);
+                            $"but {groupCount} were counted", source, "", location, tag);
                     }
 
                     if (!SameControl(segment.Element(2), isa.Element(13)))
@@ -184,7 +184,7 @@ public static class EnvelopeValidator
                         findings.Error("X12_ISA_IEA_CONTROL", "IEA02 control number does not match ISA13", source, "", location, tag);
                     }
 
-                    // iseCount is not reset here. The next ISA resets it.
+                    // groupCount is not reset here. The next ISA resets it.
                     isa = null;
                     break;
                 }

@@ -21,7 +21,7 @@ public static class Reconciler
             string txnId = txn.StControl;
             // A missing BPR is reported by the parser; only a BPR that is present but not numeric
             // is flagged here.
-            decimal? bpr02 = txn.Bpr is { } bpr ? Elements.ToDecimal(bpr.Element(2)) : (decimal?)null;
+            decimal? bpr02 = txn.Bpr is { } bpr ? Elements.ToDecimal(bpr.Element(2)) : null;
             if (txn.Bpr is not null && bpr02 is null)
             {
                 findings.Error("X12_BAD_AMOUNT", "BPR02 payment amount is not numeric",
@@ -78,13 +78,13 @@ public static class Reconciler
 
                 // For example CLP03 100, CLP04 70, claim CAS 10 and line CAS 20 give difference 0.
                 decimal claimAdjustments = claim.Adjustments.Sum(adjustment => adjustment.Amount) + lineAdjustments;
-                decimal difference2 = clp03.Value - clp04.Value - claimAdjustments;
-                if (difference2 != 0m)
+                decimal claimDifference = clp03.Value - clp04.Value - claimAdjustments;
+                if (claimDifference != 0m)
                 {
                     findings.Error("RECON_CLAIM", "claim does not balance: CLP03 - CLP04 != claim-level + line-level adjustments",
                         source, txnId, $"claim {number}", "CLP",
                         $"charge {N(clp03.Value)}, paid {N(clp04.Value)}, " +
-                        $"adjustments {N(claimAdjustments)}, difference {N(difference2)}");
+                        $"adjustments {N(claimAdjustments)}, difference {N(claimDifference)}");
                 }
             }
 
