@@ -119,7 +119,7 @@ public sealed class ReleaseNotes
         }
         // Sorted newest first by numeric version, whatever the file order. For example, 1.0.10
         // ranks above 1.0.9, where a text sort would not.
-        released.Sort((left, right) => Compare(right.Version).CompareTo(Compare(left.Version)));
+        released.Sort((left, right) => ComparableVersion(right.Version).CompareTo(ComparableVersion(left.Version)));
 
         return new ReleaseNotes(released, Sentences(document.Unreleased));
     }
@@ -130,7 +130,7 @@ public sealed class ReleaseNotes
     /// </summary>
     public ReleaseNoteEntry? For(string? version) =>
         version is not null && TryThreeParts(version, out var wanted)
-            ? Entries.FirstOrDefault(e => Compare(e.Version) == wanted)
+            ? Entries.FirstOrDefault(e => ComparableVersion(e.Version) == wanted)
             : null;
 
     public ReleaseNoteEntry? For(Version version) => For(version.ToString(3));
@@ -147,7 +147,7 @@ public sealed class ReleaseNotes
         var current = ThreeParts(running);
         // Strictly newer only; the running version's own entry is excluded. A four-part running
         // number is cut to three parts first.
-        return Entries.Where(e => Compare(e.Version) > current).ToList();
+        return Entries.Where(e => ComparableVersion(e.Version) > current).ToList();
     }
 
     private static List<string> Sentences(List<string>? lines) =>
@@ -170,8 +170,8 @@ public sealed class ReleaseNotes
             return true;
         }
 
-        // The out value is 0.0.0 on failure, which matches the ranking Compare gives unreadable
-        // versions.
+        // The out value is 0.0.0 on failure, which matches the ranking ComparableVersion gives
+        // unreadable versions.
         version = new Version(0, 0, 0);
         return false;
     }
@@ -183,7 +183,7 @@ public sealed class ReleaseNotes
 
     // "1.0" parses with Build == -1; ThreeParts makes it 1.0.0. A version that
     // cannot be read simply ranks below every real release.
-    private static Version Compare(string version) =>
+    private static Version ComparableVersion(string version) =>
         TryThreeParts(version, out var parsed) ? parsed : new Version(0, 0, 0);
 
     /// <summary>
