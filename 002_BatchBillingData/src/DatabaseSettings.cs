@@ -20,7 +20,7 @@ public sealed class DatabaseSettings
 
     /// <summary>
     /// The encrypted location. The old plaintext name is read once and renamed by
-    /// <c>DataProtectionMigration</c>; new installs only ever create this one.
+    /// <c>DatabaseMigration</c>; new installs only ever create this one.
     /// </summary>
     public static string DefaultFile => Resolve(File.Exists(EncryptedFile), File.Exists(LegacyFile));
 

@@ -259,7 +259,7 @@ public sealed class DbBatchHistoryStore : IBatchHistoryStore
         // file_name, path, generated_utc, is_test, clients, claims, lines, total, status,
         // status_changed_utc, note, synced_utc, produced_by_person_id, edited_lines, added_lines.
 
-        var record = new BatchRecord
+        return new BatchRecord
         {
             Id = reader.GetString(0),
             ProviderId = reader.GetString(1),
@@ -281,7 +281,6 @@ public sealed class DbBatchHistoryStore : IBatchHistoryStore
             EditedLines = reader.IsDBNull(17) ? 0 : reader.GetInt32(17),
             AddedLines = reader.IsDBNull(18) ? 0 : reader.GetInt32(18)
         };
-        return record;
     }
 
     private static void Add(DbCommand command, string name, object? value)

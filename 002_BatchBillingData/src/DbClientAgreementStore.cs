@@ -5,7 +5,7 @@ using BatchBilling.Mapper.Envelope;
 namespace BatchBilling.Data;
 
 /// <summary>
-/// Client agreements (beads bb-2az.20.1) beside the registered clients they
+/// Client agreements beside the registered clients they
 /// describe.
 /// </summary>
 public sealed class DbClientAgreementStore : IClientAgreementStore
@@ -148,8 +148,8 @@ public sealed class DbClientAgreementStore : IClientAgreementStore
             ContractUnits: Convert.ToInt32(reader.GetValue(3), CultureInfo.InvariantCulture),
             Note: reader.IsDBNull(4) ? null : reader.GetString(4),
             UpdatedUtc: Stamp(reader, 5),
-            // Columns 6-9 arrived with the thread (bb-2az.21); V6-era rows carry NULLs,
-            // which read as an unset claim term over an unlimited thread.
+            // Columns 6-9 were added later; rows written before them carry NULLs, which read as an
+            // open term, one unit a day and no authorized-units limit.
             Start: Day(reader, 6),
             End: Day(reader, 7),
             UnitsPerDay: reader.IsDBNull(8) ? 1 : Convert.ToInt32(reader.GetValue(8), CultureInfo.InvariantCulture),
@@ -164,11 +164,10 @@ public sealed class DbClientAgreementStore : IClientAgreementStore
     /// </summary>
     private static DateTimeOffset Stamp(DbDataReader reader, int column)
     {
-        var value = reader.GetValue(column);
-        return value switch
+        return reader.GetValue(column) switch
         {
             DateTimeOffset offset => offset,
-            DateTime local => new DateTimeOffset(local, TimeSpan.Zero),
+            DateTime dateTime => new DateTimeOffset(dateTime, TimeSpan.Zero),
             string text => DateTimeOffset.Parse(text, CultureInfo.InvariantCulture),
             _ => DateTimeOffset.MinValue
         };

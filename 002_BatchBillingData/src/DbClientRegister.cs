@@ -239,7 +239,7 @@ public sealed class DbClientRegister : IClientRegister
                 is_active = @active, updated_utc = @updated
             WHERE provider_id = @provider AND agreement_id = @id
             """,
-        // A brand-new agreement carries no document (beads bb-2az.20.2): documents are
+        // A brand-new agreement carries no document: documents are
         // attached through their own seam, after the row exists to bind them to.
         insert: """
             INSERT INTO service_agreements (provider_id, agreement_id, client_id, agreement_number,
@@ -329,7 +329,7 @@ public sealed class DbClientRegister : IClientRegister
         return command.ExecuteNonQuery() > 0;
     }
 
-    // The document package (beads bb-2az.20.2): one row per agreement, beside it.
+    // Agreement documents: one row per agreement, beside it.
 
     public void Attach(AgreementDocument document)
     {

@@ -43,7 +43,7 @@ public static class LegacyImport
         var numbersFile = controlNumbersFile ?? DefaultControlNumbersFile;
         // Either path can be overridden, so a caller or test can point the import at files other
         // than the shared app folder.
-        var batches = batchesFile ?? DefaultBatchesFile;
+        var batchesPath = batchesFile ?? DefaultBatchesFile;
 
         // Any failure, from reading either file to writing a row, is caught below and returned as
         // a Problem with zero counts, even if some rows were already written before it.
@@ -72,11 +72,11 @@ public static class LegacyImport
             // Only when the history is empty. Adding to a non-empty history would
             // double-count every batch in the lifetime total, which is worse than
             // importing nothing.
-            if (File.Exists(batches) && history.IsEmpty())
+            if (File.Exists(batchesPath) && history.IsEmpty())
             {
                 // Batches are added in file order with no duplicate check; the IsEmpty guard above
                 // is the only protection against counting one twice.
-                foreach (var record in ReadBatches(batches))
+                foreach (var record in ReadBatches(batchesPath))
                 {
                     history.Add(record);
                     batchCount++;

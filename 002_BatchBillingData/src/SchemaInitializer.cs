@@ -22,8 +22,8 @@ public sealed class SchemaInitializer
         // Each statement runs on its own, with no transaction around them. If one fails, the
         // earlier tables stay, and the next start finishes the rest. Indexes come last so their
         // tables already exist.
-        foreach (var table in Statements(_connections.IsSqlite))
-            Connections.Execute(connection, table);
+        foreach (var statement in Statements(_connections.IsSqlite))
+            Connections.Execute(connection, statement);
 
         // A database made by an earlier version is missing the columns added
         // since. SQLite has no ALTER TABLE ... IF NOT EXISTS, so each one is
@@ -50,14 +50,14 @@ public sealed class SchemaInitializer
         }
 
         // The same text type the tables use.
-        string t = _connections.IsSqlite ? "TEXT" : "NVARCHAR(200)";
+        string text = _connections.IsSqlite ? "TEXT" : "NVARCHAR(200)";
         // not_billed.reason is the reason a claim line was not billed. NULL for
         // every row written before the column existed.
-        Ensure("not_billed", "reason", t);
+        Ensure("not_billed", "reason", text);
 
         // An agreement's effective period and units per day.
-        Ensure("client_agreements", "start_date", t);
-        Ensure("client_agreements", "end_date", t);
+        Ensure("client_agreements", "start_date", text);
+        Ensure("client_agreements", "end_date", text);
         Ensure("client_agreements", "units_per_day", "INT");
 
         // Authorized units per service agreement and per client agreement.

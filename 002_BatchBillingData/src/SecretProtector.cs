@@ -21,7 +21,7 @@ public static class SecretProtection
     /// Changing this string makes stored database secrets unreadable.
     /// </summary>
     private static readonly SecretProtector Protector =
-        SecretProtector.For("BatchBilling.Database.v1");
+        SecretProtector.For(SecretProtector.DatabasePurpose);
 
     /// Encrypts a value so it can be stored on disk. Returns the input
     /// unchanged when it is null or empty.

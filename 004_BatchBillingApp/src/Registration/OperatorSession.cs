@@ -44,7 +44,7 @@ public sealed class OperatorSessionStore
     /// <summary>Days the last server verification is trusted before a fresh sign-in is required.</summary>
     public const int GraceDays = 30;
 
-    private static readonly SecretProtector Protector = SecretProtector.For("BatchBilling.Operator.v1");
+    private static readonly SecretProtector Protector = SecretProtector.For(SecretProtector.OperatorPurpose);
 
     private readonly string _path;
 

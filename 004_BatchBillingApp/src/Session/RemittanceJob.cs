@@ -8,7 +8,7 @@ namespace BatchBilling.App.Session;
 /// <summary>
 /// A remittance advice under preview. Unlike a batch, these tools have no add-only semantics and no
 /// confirmation step: they read, they write a new file, and that file is the whole outcome. So this
-/// class is not a mutable session the way <see cref="BillingSession"/> is; it is a single operation
+/// class is not a mutable session the way <see cref="BatchSession"/> is; it is a single operation
 /// against a stance.
 /// </summary>
 public sealed class RemittanceItem
