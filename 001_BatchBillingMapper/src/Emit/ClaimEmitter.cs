@@ -218,10 +218,10 @@ public sealed class ClaimEmitter
 
         // Only an XX-qualified primary ID is sent on the facility NM1; other primary IDs are
         // dropped, and only the name is sent.
-        if (facility.PrimaryId is { Qualifier: "XX" } nucc)
+        if (facility.PrimaryId is { Qualifier: "XX" } npi)
         {
             // An NPI (XX) goes in NM108/NM109.
-            writer.Append("NM1", "77", "2", facility.Name, "", "", "", "", nucc.Qualifier, nucc.Value);
+            writer.Append("NM1", "77", "2", facility.Name, "", "", "", "", npi.Qualifier, npi.Value);
         }
         else
         {

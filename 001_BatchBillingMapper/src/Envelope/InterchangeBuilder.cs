@@ -72,9 +72,9 @@ public sealed class InterchangeBuilder
             writer.Append("PRV", "BI", "PXC", _provider.TaxonomyCode);
         }
 
-        if (_provider.PrimaryId is { } federalId)
+        if (_provider.PrimaryId is { } primaryId)
         {
-            writer.Append("NM1", "85", "2", _provider.Name, "", "", "", "", federalId.Qualifier, federalId.Value);
+            writer.Append("NM1", "85", "2", _provider.Name, "", "", "", "", primaryId.Qualifier, primaryId.Value);
         }
         else
         {

@@ -2,7 +2,7 @@ namespace BatchBilling.Mapper.Envelope;
 
 /// <summary>
 /// One working snapshot of the register — pulled from whichever source
-/// <see cref="IRegisterSource"/> the app is pointed at.
+/// <see cref="IClientRegister"/> the app is pointed at.
 /// </summary>
 /// <param name="Homes">Service locations.</param>
 /// <param name="Clients">Everyone with an open episode of care.</param>

@@ -46,7 +46,7 @@ public sealed class BatchAssembler
         var numbers = new Dictionary<RowRecord, string>();
 
         var clientId = (string?)null;
-        ClaimGroupingKey? invoice = null;
+        ClaimGroupingKey? previousKey = null;
         var ordinal = 0;
 
         foreach (var row in BatchOrdering.ForClaimNumbering(rows))
@@ -60,7 +60,7 @@ public sealed class BatchAssembler
             {
                 ordinal = 1;
             }
-            else if (key != invoice)
+            else if (key != previousKey)
             {
                 ordinal += 1;
             }
@@ -71,7 +71,7 @@ public sealed class BatchAssembler
             numbers[row] = $"{row.ClientId}-{ordinal}";
 
             clientId = row.ClientId;
-            invoice = key;
+            previousKey = key;
         }
 
         return numbers;
@@ -92,14 +92,14 @@ public sealed class BatchAssembler
             {
                 g.Key,
                 Representative = g.First(),
-                Invoice = claimNumbers[g.First()],
+                ClaimNumber = claimNumbers[g.First()],
                 Charge = g.Sum(r => r.Charge),
                 Units = g.Sum(r => r.Units),
             })
             .OrderBy(g => g.Representative.LastName, StringComparer.OrdinalIgnoreCase)
             .ThenBy(g => g.Representative.FirstName, StringComparer.OrdinalIgnoreCase)
             .ThenBy(g => g.Representative.ClientId, StringComparer.Ordinal)
-            .ThenBy(g => g.Invoice, StringComparer.Ordinal)
+            .ThenBy(g => g.ClaimNumber, StringComparer.Ordinal)
             .ThenBy(g => g.Key.ProcedureCode, StringComparer.Ordinal)
             .ThenBy(g => g.Key.ServiceDate)
             .ToList();
@@ -123,7 +123,7 @@ public sealed class BatchAssembler
                 Charge = g.Charge,
                 Units = g.Units,
                 PlaceOfServiceCode = g.Representative.ServiceFacilityTypeCode,
-                DiagnosisPointerCode = g.Representative.DiagnosisPointerColumn ?? string.Empty,
+                DiagnosisPointerCode = g.Representative.DiagnosisPointerCode ?? string.Empty,
                 EmergencyIndicator = NullIfBlank(g.Representative.EmergencyIndicator),
                 FamilyPlanningIndicator = NullIfBlank(g.Representative.FamilyPlanningIndicator),
                 PriorAuthorizationQualifier = "G1",
@@ -134,10 +134,10 @@ public sealed class BatchAssembler
                 ServiceFacility = g.Representative.ServiceFacility,
             };
 
-            if (!lines.TryGetValue(g.Invoice, out var bucket))
+            if (!lines.TryGetValue(g.ClaimNumber, out var bucket))
             {
                 bucket = new List<ServiceLine>();
-                lines[g.Invoice] = bucket;
+                lines[g.ClaimNumber] = bucket;
             }
 
             bucket.Add(line);
@@ -215,7 +215,7 @@ public sealed class BatchAssembler
             .DefaultIfEmpty()
             .Min();
 
-        var claim = new Claim
+        return new Claim
         {
             ClientId = first.ClientId,
             MedicalAssistanceNumber = first.MedicalAssistanceNumber,
@@ -238,8 +238,6 @@ public sealed class BatchAssembler
             RenderingProvider = first.RenderingProvider,
             ServiceFacility = first.ServiceFacility,
         };
-
-        return claim;
     }
 
     // An inpatient facility code takes precedence; otherwise the highest numeric facility code

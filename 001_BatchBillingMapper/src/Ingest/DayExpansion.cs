@@ -162,12 +162,12 @@ public static class DayExpansion
     {
         // The charge in whole cents; a charge with fractions of a cent is rounded first, e.g.
         // 0.295 becomes 30.
-        var units = decimal.Round(total * 100m, 0, MidpointRounding.AwayFromZero);
+        var cents = decimal.Round(total * 100m, 0, MidpointRounding.AwayFromZero);
         // Truncation, not rounding, so each × days never exceeds the total and extra is never
         // negative for a positive charge.
-        var each = decimal.Truncate(units / days);
+        var each = decimal.Truncate(cents / days);
         // The leftover cents, fewer than days, go one each to the earliest days.
-        var extra = (int)(units - each * days);
+        var extra = (int)(cents - each * days);
 
         return Enumerable.Range(0, days)
             .Select(day => (each + (day < extra ? 1m : 0m)) / 100m)

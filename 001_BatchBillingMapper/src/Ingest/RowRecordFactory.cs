@@ -41,7 +41,7 @@ public static class RowRecordFactory
             StartDate = start,
             EndDate = end,
             DiagnosisCode = StripDecimal(row["Principal Diagnosis"]),
-            DiagnosisPointerColumn = StripDecimal(row["Diagnosis"]),
+            DiagnosisPointerCode = StripDecimal(row["Diagnosis"]),
             SecondaryDiagnoses = Secondaries(row),
             AdmissionDate = row.Has("Admission Date") ? Date(row["Admission Date"]) : null,
             ServiceFacility = new ServiceFacility

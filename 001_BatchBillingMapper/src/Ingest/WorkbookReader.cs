@@ -1,4 +1,3 @@
-using System.Globalization;
 using System.Linq;
 using ClosedXML.Excel;
 
@@ -61,6 +60,6 @@ public sealed class WorkbookReader
             return string.Empty;
         }
         var cell = sheet.Cell(row, column);
-        return cell.IsEmpty() ? string.Empty : cell.GetFormattedString((CultureInfo)null).Trim();
+        return cell.IsEmpty() ? string.Empty : cell.GetFormattedString().Trim();
     }
 }

@@ -68,9 +68,9 @@ public sealed record RowRecord
     public required string DiagnosisCode { get; init; }
 
     /// <summary>
-    /// Null when the row names no pointer column.
+    /// Null when the row names no diagnosis pointer.
     /// </summary>
-    public string? DiagnosisPointerColumn { get; init; }
+    public string? DiagnosisPointerCode { get; init; }
 
     public required ServiceFacility ServiceFacility { get; init; }
 

@@ -202,14 +202,14 @@ public static class RateModelJson
             // 24 hours × 7 days gives 168 slots. The index is hour * 7 + day, so hour 2, day 3
             // lands at 17. ToPattern uses the same formula, and changing either one alone would
             // scramble existing saves.
-            var sharedAwake = new decimal[24 * 7];
-            var sharedAsleep = new decimal[24 * 7];
-            for (var hour = 0; hour < 24; hour++)
+            var sharedAwake = new decimal[StaffingPattern.Bands * StaffingPattern.Days];
+            var sharedAsleep = new decimal[StaffingPattern.Bands * StaffingPattern.Days];
+            for (var hour = 0; hour < StaffingPattern.Bands; hour++)
             {
-                for (var day = 0; day < 7; day++)
+                for (var day = 0; day < StaffingPattern.Days; day++)
                 {
-                    sharedAwake[(hour * 7) + day] = pattern.SharedAwakeAt(hour, day);
-                    sharedAsleep[(hour * 7) + day] = pattern.SharedAsleepAt(hour, day);
+                    sharedAwake[(hour * StaffingPattern.Days) + day] = pattern.SharedAwakeAt(hour, day);
+                    sharedAsleep[(hour * StaffingPattern.Days) + day] = pattern.SharedAsleepAt(hour, day);
                 }
             }
 
@@ -227,13 +227,13 @@ public static class RateModelJson
         public StaffingPattern ToPattern()
         {
             var pattern = new StaffingPattern();
-            for (var hour = 0; hour < 24; hour++)
+            for (var hour = 0; hour < StaffingPattern.Bands; hour++)
             {
-                for (var day = 0; day < 7; day++)
+                for (var day = 0; day < StaffingPattern.Days; day++)
                 {
                     // This must match the layout in From. Days vary fastest, so the seven days of
                     // one hour sit together.
-                    var flat = (hour * 7) + day;
+                    var flat = (hour * StaffingPattern.Days) + day;
                     pattern.SetSharedAwake(hour, day, At(SharedAwake, flat));
                     pattern.SetSharedAsleep(hour, day, At(SharedAsleep, flat));
                 }

@@ -45,11 +45,11 @@ public sealed class CorporateBasicFramework : IRateFramework
         decimal customizationAwake = 0m;
         if (inputs.RequiresAwakeOvernight)
         {
-            var occurrences = Math.Max(inputs.ResidentsRequiringAwakeOvernight, 1);
+            var residentsNeedingAwake = Math.Max(inputs.ResidentsRequiringAwakeOvernight, 1);
             // The gap between the awake wage and the overnight wage is split across the residents
             // needing awake overnight; a count of 0 is treated as 1. With 30.00 and 18.00 and 3
             // residents the add-on is 4.00 per overnight hour.
-            var customizationAddOn = RateMath.Round2((wagePerHour - inputs.OvernightWage) / occurrences);
+            var customizationAddOn = RateMath.Round2((wagePerHour - inputs.OvernightWage) / residentsNeedingAwake);
             // Uses the house-wide overnight hours without dividing by capacity, because the gap
             // has already been split across the requiring residents.
             customizationAwake = sharedRemainingHours * customizationAddOn;
@@ -128,7 +128,7 @@ public sealed class CorporateBasicFramework : IRateFramework
         lines.Add(new RateLine("F63", "Relief staffing", reliefTotal));
 
         // --- Category subtotals ---
-        var serviceStaffingBeforeNursing = individualAwakeTotal
+        var directStaffing = individualAwakeTotal
             + individualAsleepTotal
             + customizationAwake
             + supervisionCost
@@ -141,12 +141,12 @@ public sealed class CorporateBasicFramework : IRateFramework
 
         var remoteStaffing = sharedRemoteTotal + individualRemoteTotal;
 
-        lines.Add(new RateLine("C68", "Total staffing", serviceStaffingBeforeNursing));
+        lines.Add(new RateLine("C68", "Total staffing", directStaffing));
         lines.Add(new RateLine("C71", "Total remote shared staffing", remoteStaffing));
 
         // The gross-up works from these two subtotals and the lines built so far, so a new cost
         // line must also be added to one subtotal to reach the final rate.
-        return RateGrossUp.Finish(inputs, this, serviceStaffingBeforeNursing, remoteStaffing, lines);
+        return RateGrossUp.Finish(inputs, this, directStaffing, remoteStaffing, lines);
     }
 }
 

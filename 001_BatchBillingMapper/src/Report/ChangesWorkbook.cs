@@ -84,7 +84,7 @@ public static class ChangesWorkbook
             // Advanced outside the if so the Row column is always used up, even when left blank,
             // and Client ID and the columns after it stay in place.
             column++;
-            if (change.RowNumber < 2000000)
+            if (change.RowNumber < DayAddition.FirstRowNumber)
             {
                 sheet.Cell(next, column).SetValue(change.RowNumber);
             }
