@@ -139,8 +139,7 @@ namespace BatchBilling.App
         {
             // The row is taken before the dialog is awaited, so the status goes to the file that
             // was selected when the button was pressed.
-            var selected = Grid.SelectedItem;
-            if (selected is not Row row) return;
+            if (Grid.SelectedItem is not Row row) return;
 
             if (warning is not null)
             {

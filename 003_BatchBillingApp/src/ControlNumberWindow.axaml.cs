@@ -56,12 +56,12 @@ public partial class ControlNumberWindow : Window
         // A number below the lowest allowed is refused outright and cannot be saved; the
         // going-back warning only shows when refusal does not, so one message appears at a time.
         bool refusesRollback = entered is not null && _lowestAllowed is { } low && entered.Value < low;
-        bool going_back = entered is not null && _existing is not null && entered.Value < _existing.Value && !refusesRollback;
+        bool goingBack = entered is not null && _existing is not null && entered.Value < _existing.Value && !refusesRollback;
 
-        WarningText.IsVisible = refusesRollback || going_back;
+        WarningText.IsVisible = refusesRollback || goingBack;
         WarningText.Text =
             refusesRollback ? $"File {_lowestAllowed + 1} is recorded as submitted. Going back to {entered} would re-issue a number the payer has been given, so it cannot be saved. If that file was never actually sent, mark it so under History on the previous screen." :
-            going_back ? $"This computer has issued {_existing}, and its history shows nothing recorded as submitted at or above {entered}. Going back is allowed on your word alone — if any of those files did go to the payer, this file comes back rejected." :
+            goingBack ? $"This computer has issued {_existing}, and its history shows nothing recorded as submitted at or above {entered}. Going back is allowed on your word alone — if any of those files did go to the payer, this file comes back rejected." :
             string.Empty;
 
         // Save needs a parsed number, no refusal and the confirmation ticked; a plain going-back

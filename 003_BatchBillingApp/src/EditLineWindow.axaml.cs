@@ -58,7 +58,7 @@ public partial class EditLineWindow : Window
     {
         // The keys are the sheet's own column names; the agreement number goes under "Prior
         // Authorization Number".
-        List<KeyValuePair<string, string>> edits =
+        return
         [
             new("Service Date", Day() is { } day ? RowEdits.DateText(day) : null),
             new("Units", UnitsBox.Text),
@@ -66,7 +66,6 @@ public partial class EditLineWindow : Window
             new("Procedure Code", ProcedureBox.Text),
             new("Prior Authorization Number", AgreementBox.Text),
         ];
-        return edits;
     }
 
     private DateOnly? Day() =>

@@ -35,12 +35,12 @@ public partial class EnrollVaultWindow : Window
     private void OnPassphraseChanged(object? sender, Avalonia.Controls.TextChangedEventArgs e)
     {
         var problem = PassphraseProblem;
-        var a = Passphrase.Text ?? string.Empty;
-        var b = Confirm.Text ?? string.Empty;
+        var passphrase = Passphrase.Text ?? string.Empty;
+        var confirmation = Confirm.Text ?? string.Empty;
 
         // Tell someone about a mismatch only once they can see it could still become one — a
         // complaint about two fields nobody has written in yet is just noise.
-        if (a.Length > 0 && a.Length < 8)
+        if (passphrase.Length > 0 && passphrase.Length < 8)
         {
             // The length check runs first, so a seven-character entry reports length even if
             // Confirm differs.
@@ -48,7 +48,7 @@ public partial class EnrollVaultWindow : Window
             NextButton.IsEnabled = false;
             return;
         }
-        if (b.Length > 0 && a != b)
+        if (confirmation.Length > 0 && passphrase != confirmation)
         {
             problem.Text = "The two do not match.";
             NextButton.IsEnabled = false;
@@ -58,7 +58,7 @@ public partial class EnrollVaultWindow : Window
         problem.Text = string.Empty;
         // Both conditions are needed: "abcdefgh" in both boxes enables Continue, but "abcdefg" in
         // both does not.
-        NextButton.IsEnabled = a.Length >= 8 && a == b;
+        NextButton.IsEnabled = passphrase.Length >= 8 && passphrase == confirmation;
     }
 
     private void OnTypedCodeChanged(object? sender, Avalonia.Controls.TextChangedEventArgs e)

@@ -158,7 +158,7 @@ public partial class MainWindow : Window
             Margin = new Thickness(16, 0, 0, 0),
             Foreground = new ImmutableSolidColorBrush(0xFF444444),
             VerticalAlignment = VerticalAlignment.Center,
-            FontFamily = new FontFamily("Consolas,Menlo,DejaVu Sans Mono,monospace"),
+            FontFamily = new FontFamily(MonospaceFonts),
         };
         summary.Bind(TextBlock.TextProperty, new Binding("Key.Summary"));
 

@@ -9,6 +9,7 @@ using Avalonia.Media;
 using Avalonia.Media.Immutable;
 using Avalonia.Media.Transformation;
 using Avalonia.Styling;
+using BatchBilling.App.Session;
 
 namespace BatchBilling.App;
 
@@ -129,8 +130,8 @@ public partial class MainWindow : Window
         Title = "Batch Billing";
         Height = 700;
         Width = 1020;
-        MinHeight = 560;
-        MinWidth = 720;
+        MinHeight = WindowSizing.MinimumHeight;
+        MinWidth = WindowSizing.MinimumWidth;
         WindowStartupLocation = WindowStartupLocation.CenterScreen;
 
         var menu = new Menu

@@ -49,7 +49,7 @@ public partial class MainWindow : Window
     /// </summary>
     private void OnFilterDebounceTick(object? sender, EventArgs e)
     {
-        _filterDebounce!.Stop();
+        _filterDebounce.Stop();
         ApplyPreviewShaping();
     }
 

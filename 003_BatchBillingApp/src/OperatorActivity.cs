@@ -9,9 +9,8 @@ using BatchBilling.App.Support;
 namespace BatchBilling.App;
 
 /// <summary>
-/// T-038 — reports operator input to the idle watchdog (design.md §0.2, §6.5,
-/// §6.8): it attaches to every open window and reports key-down, pointer-down
-/// and pointer-move — the idle clock restarts on any of those. It watches the
+/// Reports operator input to the idle watchdog: it attaches to every open window
+/// and reports key-down, pointer-down and pointer-move — the idle clock restarts on any of those. It watches the
 /// windows, never touches a control, so it changes nothing else.
 /// </summary>
 internal static class OperatorActivity
@@ -22,7 +21,7 @@ internal static class OperatorActivity
 	private static readonly List<Window> Watched = new();
 
 	/// <summary>
-	/// T-040 — set while the app is locked (design.md §8.4). While it is set, no
+	/// Set while the app is locked. While it is set, no
 	/// keystroke or pointer input is reported.
 	/// </summary>
 	internal static bool IsLocked { get; private set; }
@@ -55,7 +54,7 @@ internal static class OperatorActivity
 	}
 
 	/// <summary>
-	/// T-037 (design.md §6.7). The bookmark of every open window naming a lockable
+	/// The bookmark of every open window naming a lockable
 	/// screen, on the UI thread.
 	/// </summary>
 	internal static IReadOnlyList<LockBookmark> Bookmarks()
@@ -65,8 +64,7 @@ internal static class OperatorActivity
 		// enumeration.
 		foreach (var window in Watched.ToList())
 		{
-			var screen = Screens.KindOf(window);
-			if (screen is not LockScreen kind)
+			if (Screens.KindOf(window) is not LockScreen kind)
 				continue;
 			string bookmark = null;
 			try
@@ -99,7 +97,7 @@ internal static class OperatorActivity
 	internal static Avalonia.Controls.Window Frontmost() => _wasActive;
 
 	/// <summary>
-	/// Covers every open window (T-040), remembering the one that had focus.
+	/// Covers every open window, remembering the one that had focus.
 	/// </summary>
 	internal static void CoverAll()
 	{
@@ -114,7 +112,7 @@ internal static class OperatorActivity
 	}
 
 	/// <summary>
-	/// Lifts every cover (T-040), then restores focus to the window that had it
+	/// Lifts every cover, then restores focus to the window that had it
 	/// when the lock fell.
 	/// </summary>
 	internal static void UncoverAll()
@@ -134,7 +132,7 @@ internal static class OperatorActivity
 		catch (Exception ex) { SupportLog.Failure("restoring focus after an unlock", ex); }
 	}
 
-	/// <summary>Marks the app locked (T-040); cleared by <see cref="MarkUnlocked"/>.</summary>
+	/// <summary>Marks the app locked; cleared by <see cref="MarkUnlocked"/>.</summary>
 	internal static void MarkLocked() => IsLocked = true;
 
 	/// <summary>Clears the locked mark once the lock has cleared.</summary>

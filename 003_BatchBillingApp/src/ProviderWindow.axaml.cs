@@ -22,10 +22,10 @@ public partial class ProviderWindow : Window
 
         _rows = providers.Select(p => new ProviderRow(p)).ToList();
 
-        var rule = purpose ?? ProviderPurpose.Billing;
+        var shownPurpose = purpose ?? ProviderPurpose.Billing;
 
-        Headline.Text = $"You bill for {_rows.Count} providers. {rule.Question}";
-        Explanation.Text = rule.Explanation;
+        Headline.Text = $"You bill for {_rows.Count} providers. {shownPurpose.Question}";
+        Explanation.Text = shownPurpose.Explanation;
 
         ProviderGrid.ItemsSource = _rows;
         ProviderGrid.SelectedItem = null;

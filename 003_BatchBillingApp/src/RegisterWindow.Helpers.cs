@@ -126,7 +126,7 @@ public partial class RegisterWindow : Window, ILockBookmarkable
     /// be built from.
     /// </summary>
     /// <returns>A task that resolves to the units and rate, or null if the form is not usable.</returns>
-    private async Task<(int Units, decimal Rate)?> BadLine()
+    private async Task<(int Units, decimal Rate)?> ReadLineForm()
     {
         // The checks run in the order procedure, diagnosis, units, rate. Only the first problem is
         // warned about, and null is returned at once.

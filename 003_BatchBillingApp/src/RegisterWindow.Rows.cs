@@ -214,7 +214,7 @@ public partial class RegisterWindow : Window, ILockBookmarkable
                 "Batch Billing");
             return;
         }
-        (int Units, decimal Rate)? parsed = await BadLine();
+        (int Units, decimal Rate)? parsed = await ReadLineForm();
         if (parsed == null) return;
         // Read before clearing so the messages can name the procedure.
         string procedure = Trim(LineProcedure);

@@ -191,17 +191,17 @@ public partial class RegisterWindow : Window, ILockBookmarkable
                 _snapshot.Clients.Count(c => c.HomeId == home.HomeId && c.IsActive)));
         }
 
-        var filter = new List<Choice> { new(null, "(no home)") };
-        filter.AddRange(_homes.Select(h => new Choice(h.Home.HomeId, HomeLabel(h.Home))));
+        var homeChoices = new List<Choice> { new(null, "(no home)") };
+        homeChoices.AddRange(_homes.Select(h => new Choice(h.Home.HomeId, HomeLabel(h.Home))));
         // Passing the current choice back in keeps the client's home selected across a refill, as
         // long as that home is still listed.
-        Fill(ClientHome, filter, Selected(ClientHome));
+        Fill(ClientHome, homeChoices, Selected(ClientHome));
 
-        var filter2 = new List<Choice> { new(null, "(everyone)") };
+        var filterChoices = new List<Choice> { new(null, "(everyone)") };
         // Skip(1) drops "(no home)", so in the filter the null entry means "(everyone)" and not
         // "clients without a home".
-        filter2.AddRange(filter.Skip(1));
-        Fill(ClientHomeFilter, filter2, Selected(ClientHomeFilter));
+        filterChoices.AddRange(homeChoices.Skip(1));
+        Fill(ClientHomeFilter, filterChoices, Selected(ClientHomeFilter));
     }
 
     private void RefreshClients()
@@ -218,9 +218,9 @@ public partial class RegisterWindow : Window, ILockBookmarkable
         }
 
         // The agreement drop-down lists every client and ignores the home filter above.
-        var filter = Ordered(_snapshot.Clients)
+        var clientChoices = Ordered(_snapshot.Clients)
             .Select(c => new Choice(c.ClientId, c.DisplayName + " (#" + c.ClientId + ")")).ToList();
-        Fill(AgreementClient, filter, Selected(AgreementClient));
+        Fill(AgreementClient, clientChoices, Selected(AgreementClient));
     }
 
     private void RefreshAgreements()

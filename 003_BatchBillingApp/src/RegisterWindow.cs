@@ -5,6 +5,7 @@ using Avalonia.Platform.Storage;
 using BatchBilling.Data;
 using BatchBilling.Licensing;
 using BatchBilling.Mapper.Envelope;
+using BatchBilling.Mapper.Validate;
 
 namespace BatchBilling.App;
 
@@ -296,10 +297,10 @@ public partial class RegisterWindow : Window, ILockBookmarkable
         // Only ASCII digits are accepted, and exactly 8 of them. A blank MA number is allowed,
         // while a full-width or other Unicode digit is refused.
         if (ma is not null
-            && (!ma.All(char.IsAsciiDigit) || ma.Length != 8))
+            && (!ma.All(char.IsAsciiDigit) || ma.Length != RuleCatalog.MedicalAssistanceNumberLength))
         {
             await Dialogs.WarnAsync(this,
-                $"An MA number is exactly {8} digits, "
+                $"An MA number is exactly {RuleCatalog.MedicalAssistanceNumberLength} digits, "
                 + "and the first is often a zero. "
                 + $"This one has {ma.Length}.",
                 "Batch Billing");
@@ -724,9 +725,9 @@ public partial class RegisterWindow : Window, ILockBookmarkable
             return;
         }
 
-        // BadLine returns the parsed values, or null once it has already warned, so the form is
+        // ReadLineForm returns the parsed values, or null once it has already warned, so the form is
         // read only once.
-        if (await BadLine() is not { } parsed)
+        if (await ReadLineForm() is not { } parsed)
         {
             return;
         }

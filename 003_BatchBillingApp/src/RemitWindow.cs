@@ -104,16 +104,16 @@ public partial class RemitWindow : Window
 
             _queue.Add(new QueueRow(item));
         }
-        Describe();
+        UpdateConvertButton();
     }
 
     private void OnRemove(object? sender, RoutedEventArgs e)
     {
         if (Queue.SelectedItem is QueueRow selected) _queue.Remove(selected);
-        Describe();
+        UpdateConvertButton();
     }
 
-    private void OnClear(object? sender, RoutedEventArgs e) { _queue.Clear(); Describe(); }
+    private void OnClear(object? sender, RoutedEventArgs e) { _queue.Clear(); UpdateConvertButton(); }
 
     private async void OnConvert(object? sender, RoutedEventArgs e)
     {
@@ -240,10 +240,10 @@ public partial class RemitWindow : Window
     }
 
     /// <summary>With nothing queued, Convert stays off.</summary>
-    private void Describe()
+    private void UpdateConvertButton()
     {
-        // Describe runs after every change to the queue so Convert tracks whether anything is
-        // queued.
+        // UpdateConvertButton runs after every change to the queue so Convert tracks whether
+        // anything is queued.
         ConvertButton.IsEnabled = _queue.Count > 0 && !Busy.IsVisible;
     }
 

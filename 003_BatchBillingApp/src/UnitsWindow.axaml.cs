@@ -170,7 +170,7 @@ public partial class UnitsWindow : Window, ILockBookmarkable
 
     private void Summarize()
     {
-        var unspent = _rows.Count(r => r.ContractUnits is null);
+        var unrecorded = _rows.Count(r => r.ContractUnits is null);
         var over = _rows.Count(r => r.OverContract);
         // Pending rows are left out of the expiring count.
         var expiring = _rows.Count(r => r.Expiring && !r.Pending);
@@ -182,7 +182,7 @@ public partial class UnitsWindow : Window, ILockBookmarkable
             $"{_rows.Sum(r => r.NotServed)} unit(s) not served" +
             (expiring > 0 ? $"\n{expiring} agreement(s) end within {_warnWithinDays} day(s), or already have" : string.Empty) +
             (over > 0 ? $"\n{over} client(s) are being billed past their agreement" : string.Empty) +
-            (unspent > 0 ? $"\n{unspent} client(s) have no agreement recorded" : string.Empty);
+            (unrecorded > 0 ? $"\n{unrecorded} client(s) have no agreement recorded" : string.Empty);
     }
 
     private void OnClose(object? sender, RoutedEventArgs e) => Close();
