@@ -102,6 +102,12 @@ public partial class RateWindow : Window, ILockBookmarkable
         CountyBox.ItemsSource = counties;
         CountyBox.SelectedIndex = 0;
 
+        FillAddOnChoices();
+    }
+
+    /// <summary>The add-on boxes list the options of the framework the worksheet is under.</summary>
+    private void FillAddOnChoices()
+    {
         CustomizationBox.ItemsSource = _framework.Constants.CustomizationOptions
             .Select(o => o.Label).ToList();
         TransportBox.ItemsSource = _framework.Constants.TransportOptions
@@ -340,10 +346,7 @@ public partial class RateWindow : Window, ILockBookmarkable
         LpnWage.Text = Plain(inputs.LicensedPracticalNurseWage);
         AwakeOvernight.IsChecked = inputs.RequiresAwakeOvernight;
         AwakeOvernightResidents.Text = Whole(inputs.ResidentsRequiringAwakeOvernight);
-        CustomizationBox.ItemsSource = _framework.Constants.CustomizationOptions
-            .Select(o => o.Label).ToList();
-        TransportBox.ItemsSource = _framework.Constants.TransportOptions
-            .Select(o => o.Label + " — " + Money(o.AnnualAmount) + " a year").ToList();
+        FillAddOnChoices();
         // A stored add-on that matches no option gives -1, which leaves the box with no selection
         // instead of picking a wrong option.
         CustomizationBox.SelectedIndex = CustomizationIndex(inputs.CustomizationHourlyAddOn);
